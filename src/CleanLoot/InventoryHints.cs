@@ -110,7 +110,7 @@ internal static class InventoryHints
       if (chestMode)
       {
         rows[0].Set(style, "Sort chest", pad ? hold + Glyph("JoyButtonX", "X") : "F10", idle, pad);
-        rows[1].Set(style, "Sort nearby (200 m)", pad ? hold + Glyph("JoyButtonY", "Y") : "Shift + F10", idle, pad);
+        rows[1].Set(style, "Sort nearby (80 m)", pad ? hold + Glyph("JoyButtonY", "Y") : "Shift + F10", idle, pad);
         // The third row doubles as cancel while busy; it is enabled when busy or when a new action
         // may start.
         rows[2].Set(style, busy ? "Cancel sorting" : "Sorting options",

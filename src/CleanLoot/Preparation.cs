@@ -56,7 +56,7 @@ namespace CleanLoot {
   internal void Change(int index){
    if(index==0){Key=(SortKey)(((int)Key+1)%4);Descending=Key==SortKey.Amount||Key==SortKey.Quality;}
    if(index==1)Descending=!Descending;
-   if(index==2)Groups=Groups!=GroupOrder.MaterialsFirst?GroupOrder.MaterialsFirst:GroupOrder.GroupFirst;
+   if(index==2)Groups=Groups!=GroupOrder.MaterialsFirst?GroupOrder.MaterialsFirst:GroupOrder.GearFirst;
    if(index==5)Excluded=!Excluded;
   }
   internal string CategoryLabel=>Selection.ShortLabel;

@@ -22,7 +22,7 @@ static class Patches {
     var patches=Harmony.GetPatchInfo(method);
     if(patches==null) throw new InvalidOperationException("No Harmony registration for "+method);
     Action<string,IEnumerable<Patch>> verify=(n,list)=>{
-      if(n!=null&&!list.Any(x=>x.owner=="com.talnedor.easycraftfromownchests"
+      if(n!=null&&!list.Any(x=>x.owner==h.Id
         &&x.PatchMethod==AccessTools.Method(callbacks,n)))
         throw new InvalidOperationException("Hook registration missing: "+method+" / "+n);
     };

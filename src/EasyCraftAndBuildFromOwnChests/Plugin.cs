@@ -213,7 +213,9 @@ public sealed class Plugin : BaseUnityPlugin {
     }
     static void ExclusionsChanged(object _, EventArgs __) { ReadExclusions(); UpdateSelection(InventoryGui.instance); Cache.PanelDirty = true; }
     void OnGUI() => SharingUi.Draw();
-    void LateUpdate() { OrePicker.Tick(); OrePicker.Draw(); OrePicker.PointerTick(); SharingUi.Tick(); }
+    void LateUpdate() { long t = System.Diagnostics.Stopwatch.GetTimestamp();
+        OrePicker.Tick(); t = LateWorkDiagnostics.Part("picker", t); OrePicker.Draw(); t = LateWorkDiagnostics.Part("draw", t);
+        OrePicker.PointerTick(); t = LateWorkDiagnostics.Part("pointer", t); SharingUi.Tick(); LateWorkDiagnostics.Part("sharing", t); }
     static void ReadExclusions() {
         exclusions.Clear(); foreach (var name in ExcludedPrefabs.Value.Split(','))
             if (!string.IsNullOrWhiteSpace(name)) exclusions.Add(name.Trim());
@@ -245,6 +247,7 @@ public sealed class Plugin : BaseUnityPlugin {
     internal static void Warn(string message, Exception e = null) {
         if (Instance) Instance.Logger.LogWarning(message + (e == null ? "" : ": " + (e is TargetInvocationException && e.InnerException != null ? e.InnerException : e)));
     }
+    internal static void PreparationLog(string message) { if (Instance) Instance.Logger.LogInfo(message); }
     internal static void Tell(string text) { if (Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Easy craft: " + text); }
     internal static void Fault(string text) { faulted = true; Cache.Clear(); Warn(text); Tell(text); }
     internal static void Opening() {

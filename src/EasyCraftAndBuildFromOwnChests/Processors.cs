@@ -62,7 +62,7 @@ namespace EasyCraftAndBuildFromOwnChests
             if (__result != null || !Local(inventory)) return;
             foreach (ItemDrop ingredient in Inputs(__instance))
             {
-                ItemDrop.ItemData item = Plugin.Cache.First(ingredient.m_itemData.m_shared.m_name);
+                ItemDrop.ItemData item = Plugin.Cache.First(ingredient.m_itemData.m_shared.m_name, -1);
                 if (item != null) { __result = item; return; }
             }
         }
@@ -144,7 +144,7 @@ namespace EasyCraftAndBuildFromOwnChests
             if (Plugin.Current != null) throw new InvalidOperationException("Another inventory transaction is active");
             if (!PickerBatch) Plugin.Cache.Poll(true); else Plugin.Cache.Flush();
             ResourceKey key = new ResourceKey(name, quality, world);
-            CraftTransaction tx = new CraftTransaction(Player.m_localPlayer);
+            CraftTransaction tx = new CraftTransaction(Player.m_localPlayer, null);
             try
             {
                 if (exact == null) tx.Plan(key, amount);
@@ -264,7 +264,7 @@ namespace EasyCraftAndBuildFromOwnChests
             {
                 ItemDrop ammo = allowed.m_ammo;
                 if (!ammo || (type != null && ammo.gameObject.name != type)) continue;
-                ItemDrop.ItemData item = Plugin.Cache.First(ammo.m_itemData.m_shared.m_name);
+                ItemDrop.ItemData item = Plugin.Cache.First(ammo.m_itemData.m_shared.m_name, -1);
                 if (item != null) { __result = item; return; }
             }
         }

@@ -1,9 +1,7 @@
 /*
  * Keeps a durable map from player ID key to display name. It is loaded lazily from a tab-separated
  * file of base64 UTF-8 names under the BepInEx config folder, with a .bak file as fallback, and
- * written back only when changed. The file also holds the serializable sharing records and
- * SharingPolicy, which lets only the chest's builder replace its member list under a revision
- * check.
+ * written back only when changed.
  */
 using System;
 using System.Collections.Generic;
@@ -99,37 +97,5 @@ namespace EasyCraftAndBuildFromOwnChests
         /// </summary>
         internal static void Reset() { Save(); names.Clear(); loaded = false; }
         static readonly Dictionary<string, string> names = new Dictionary<string, string>();
-    }
-
-    [Serializable]
-    internal sealed class SharePerson { public string key, name; public long character; }
-    [Serializable]
-    internal sealed class ShareChest { public string id, owner; public long creator; public int revision; public string[] members = new string[0]; public SharePerson[] players = new SharePerson[0]; }
-    [Serializable]
-    internal sealed class ShareDatabase { public int format = 1; public List<SharePerson> people = new List<SharePerson>(); public List<ShareChest> chests = new List<ShareChest>(); }
-    internal static class SharingPolicy
-    {
-        /// <summary>
-        /// A player key may use the chest if it is the owner key or in the member list.
-        /// </summary>
-        internal static bool CanUse(ShareChest chest, string actor) { return chest != null && !string.IsNullOrEmpty(actor) && (chest.owner == actor || chest.members.Contains(actor)); }
-        /// <summary>
-        /// Allows only the builder, at most 64 players, matching ownership and the expected
-        /// revision, where a new chest expects 0. Example: stored revision 3 and expected 3 gives
-        /// revision 4; expected 2 throws.
-        /// </summary>
-        internal static ShareChest Edit(ShareDatabase db, string id, long creator, SharePerson actor, int expected, string[] members)
-        {
-            if (actor == null || creator == 0 || creator != actor.character) throw new InvalidOperationException("Only the original builder can manage sharing.");
-            if (members == null || members.Length > 64) throw new InvalidOperationException("Select at most 64 players.");
-            ShareChest existing = db.chests.FirstOrDefault(c => c.id == id);
-            if (existing != null && (existing.owner != actor.key || existing.creator != creator)) throw new InvalidOperationException("Chest ownership does not match the registered builder.");
-            if ((existing == null ? 0 : existing.revision) != expected) throw new InvalidOperationException("Sharing changed. Reopen the list before saving.");
-            // Drops the actor, removes duplicates and sorts ordinally. Example: b, a, b and the
-            // actor give a, b.
-            string[] final = members.Where(k => k != actor.key).Distinct().OrderBy(k => k, StringComparer.Ordinal).ToArray();
-            if (final.Any(k => !db.people.Any(p => p.key == k))) throw new InvalidOperationException("A selected player is not registered on this world.");
-            return new ShareChest { id = id, creator = creator, owner = actor.key, revision = checked(expected + 1), members = final };
-        }
     }
 }
