@@ -33,6 +33,18 @@ namespace CleanLoot
             return !float.IsPositiveInfinity(score);
         }
 
+        // Keeps the previous placement's top-right corner, where the block is anchored, at the new size.
+        internal static bool TryKeep(ScreenBox safe, ScreenBox native, IList<ScreenBox> panels, ScreenBox previous,
+            float width, float height, float gap, out ScreenBox result)
+        {
+            var candidate = new ScreenBox(previous.Right - width, previous.Top - height, width, height);
+            bool fits = width > 0f && height > 0f && candidate.X >= safe.X && candidate.Y >= safe.Y &&
+                        candidate.Right <= safe.Right && candidate.Top <= safe.Top &&
+                        !Overlaps(candidate, native, gap) && !panels.Any(p => Overlaps(candidate, p, gap));
+            result = fits ? candidate : default(ScreenBox);
+            return fits;
+        }
+
         internal static bool Overlaps(ScreenBox a, ScreenBox b, float gap)
         {
             return a.X < b.Right + gap && a.Right > b.X - gap && a.Y < b.Top + gap && a.Top > b.Y - gap;
