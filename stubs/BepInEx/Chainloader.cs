@@ -58,11 +58,14 @@ namespace BepInEx.Bootstrap
             log.LogMessage("Chainloader startup complete");
         }
 
-        // An assembly with the same name that is already loaded is used as it is.
+        // An assembly of the same name that is loaded, or that the program references, is used as it is.
         static Assembly Load(string file)
         {
-            var name = AssemblyName.GetAssemblyName(file).Name;
-            return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(file);
+            var name = AssemblyName.GetAssemblyName(file);
+            var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name.Name);
+            if (loaded != null) return loaded;
+            try { return Assembly.Load(new AssemblyName(name.Name)); }
+            catch (FileNotFoundException) { return Assembly.LoadFrom(file); }
         }
     }
 }

@@ -67,7 +67,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool selfActive = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -78,7 +77,6 @@ namespace UnityEngine
         GameObject(string name, bool bare) { this.name = name; all.Add(this); }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => !destroyed && selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -137,7 +135,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && !c.destroyed) return t; return default; }
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             if (!includeInactive && !activeInHierarchy) return default;
@@ -232,6 +229,7 @@ namespace UnityEngine
         public Transform transform => gameObjectRef.transform;
         public override string name { get => gameObjectRef.name; set => gameObjectRef.name = value; }
         public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObjectRef.GetComponentInParent<T>();
 
@@ -281,7 +279,10 @@ namespace UnityEngine
             while (!done && stack.Count > 0)
             {
                 var top = stack.Peek();
-                if (!top.MoveNext()) { stack.Pop(); continue; }
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e) { Debug.LogException(e); done = true; return false; }
+                if (!more) { stack.Pop(); continue; }
                 if (top.Current is IEnumerator nested) { stack.Push(nested); continue; }
                 return true;
             }
@@ -354,8 +355,6 @@ namespace UnityEngine
             set => localRotation = parent_ != null ? Quaternion.Inverse(parent_.rotation) * value : value;
         }
         public Vector3 lossyScale => parent_ != null ? Vector3.Scale(parent_.lossyScale, localScale) : localScale;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -370,7 +369,6 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this) return;

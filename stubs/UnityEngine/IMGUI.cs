@@ -22,6 +22,7 @@ namespace UnityEngine
         Vector3 translation, scale; Quaternion rotation;
         internal static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new Matrix4x4 { translation = pos, rotation = q, scale = s };
+        public override string ToString() => $"T{translation} R({rotation.x:F2}, {rotation.y:F2}, {rotation.z:F2}, {rotation.w:F2}) S{scale}";
     }
 
     public class Texture : Object { }

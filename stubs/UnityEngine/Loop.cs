@@ -16,7 +16,7 @@ namespace UnityEngine
         internal static readonly List<Object> destroyQueue = new List<Object>();
         internal static bool InFrame;
 
-        public static IReadOnlyList<StandInDrawn> Drawn => GUI.drawn;
+        public static IReadOnlyList<StandInDrawn> Drawn => GUI.drawn.ToArray();
 
         // Destroys every object without callbacks and puts clock, input, GUI and cursor back to the start.
         public static void Reset()
@@ -46,7 +46,7 @@ namespace UnityEngine
                     foreach (var r in b.routines.ToArray())
                         if (!r.done && !b.destroyed && !r.Step()) b.routines.Remove(r);
                 foreach (var b in Live()) if (b.started) b.Call("LateUpdate");
-                UI.ClipperRegistry.Cull();
+                try { UI.ClipperRegistry.Cull(); } catch (Exception e) { Debug.LogException(e); }
                 GUI.BeginFrame();
                 foreach (var b in Live()) GUI.Run(b);
                 GUI.clicks.Clear();
