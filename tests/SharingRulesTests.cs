@@ -49,6 +49,9 @@ public class SharingRulesTests
         Assert.Null(reason);
         Assert.False(SharingRecord.Bind(Record("22"), "7:9", 22, out reason));
         Assert.Equal("builder mismatch or not replicated", reason);
+        var forged = Record(); forged.owner = "22"; // CanUse grants the owner, so 22 would get access
+        Assert.False(SharingRecord.Bind(forged, "7:9", 11, out reason));
+        Assert.Equal("owner does not match builder", reason);
         Assert.False(SharingRecord.Bind(Record("22", "22"), "7:9", 11, out reason));
         Assert.Equal("invalid or duplicate recipient ID", reason);
         Assert.False(SharingRecord.Bind(Record("022"), "7:9", 11, out reason));

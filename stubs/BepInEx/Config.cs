@@ -71,20 +71,15 @@ namespace BepInEx.Configuration
 
     public class ConfigFile
     {
-        static readonly List<ConfigFile> open = new List<ConfigFile>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         // Values read from the file, kept (and written back) even when nothing binds them.
         readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
-
-        // Host plumbing: the config files opened so far, the latest one per path.
-        public static IReadOnlyList<ConfigFile> Open { get { lock (open) return open.ToArray(); } }
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             Reload();
             if (saveOnInit) Save();
-            lock (open) { open.RemoveAll(f => f.ConfigFilePath == ConfigFilePath); open.Add(this); }
         }
         internal string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;

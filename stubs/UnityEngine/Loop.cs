@@ -18,12 +18,14 @@ namespace UnityEngine
 
         public static IReadOnlyList<StandInDrawn> Drawn => GUI.drawn.ToArray();
 
-        // Destroys every object without callbacks and puts clock, input, GUI and cursor back to the start.
+        // Destroys every object without callbacks and puts input, GUI and cursor back to the start. The clock and
+        // frame count run on, as they do for the whole process: the plugin's statics outlive a game in one process
+        // and keep times (e.g. an input block until a moment) that a clock set back to 0 would make last on.
         public static void Reset()
         {
             foreach (var go in GameObject.all.ToArray()) go.DropSilently();
             GameObject.all.Clear(); behaviours.Clear(); destroyQueue.Clear(); InFrame = false;
-            Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0; Time.frameCount = 0;
+            Time.deltaTime = Time.unscaledDeltaTime = 0;
             InputState.Clear();
             GUI.drawn.Clear(); GUI.clicks.Clear();
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;

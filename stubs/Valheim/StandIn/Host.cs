@@ -238,7 +238,8 @@ namespace StandIn
                     if (arg == null) { Me.m_hovering = null; Frames(2); break; }
                     var go = Thing(arg);
                     Me.m_hovering = go;
-                    Frames(2);
+                    // Looking at a thing asks its hover text every frame, as the HUD does.
+                    for (int i = 0; i < 2; i++) { HoverText(go); Frames(1); }
                     Print(HoverText(go));
                     break;
                 }
@@ -438,7 +439,7 @@ namespace StandIn
         {
             int dot = name.IndexOf('.');
             if (dot < 0) throw new InvalidOperationException("use set SECTION.KEY VALUE");
-            foreach (var file in BepInEx.Configuration.ConfigFile.Open)
+            foreach (var file in BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(p => p.Instance.Config))
                 if (file.TrySet(name.Substring(0, dot), name.Substring(dot + 1), value)) { Print(name + " = " + value); return; }
             throw new InvalidOperationException("no setting " + name);
         }
