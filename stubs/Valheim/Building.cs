@@ -62,8 +62,6 @@ public class BuildUi : MonoBehaviour
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool IsOpen() => m_root.activeSelf;
-
     public void OpenBuildMenu()
     {
         var player = Player.m_localPlayer;

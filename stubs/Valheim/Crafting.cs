@@ -36,7 +36,7 @@ public struct RecipeDataPair
     public ItemDrop.ItemData ItemData { get; }
 }
 
-public class UIGroupHandler : MonoBehaviour { public bool m_active; }
+public class UIGroupHandler : MonoBehaviour { }
 
 public class InventoryElement
 {

@@ -30,9 +30,7 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 50;
             public bool m_useDurability, m_questItem;
-            public float m_food;
             public int m_value;
-            public Skills.SkillType m_skillType = Skills.SkillType.None;
         }
 
         public SharedData m_shared = new SharedData();

@@ -36,8 +36,6 @@ namespace StandIn
 
         Host(TextWriter output) { this.output = new Tee(output); }
 
-        public bool Quitted => quit;
-
         // Prints one line through the running game's output, as it happens.
         internal static void Print(string text)
         {
