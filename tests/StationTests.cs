@@ -11,6 +11,8 @@ public class StationTests
     const string World = "item CopperOre\nitem Copper\nitem Coal\nplayer 101 Astrid at 0 0 0\nbag : Wood 3\n" +
         "chest Box at 10 0 0 by 101 : CopperOre 12, Coal 5\n" +
         "smelter Smelter1 at 3 0 3 ore CopperOre>Copper fuel Coal maxore 10 maxfuel 20\n";
+    // Forty more own chests in reach, one ore each: more chests than one frame's refresh budget.
+    static readonly string ManyChests = World + string.Concat(Enumerable.Range(0, 40).Select(i => $"chest Ore{i} at {i % 8} 0 {8 + i / 8} by 101 : CopperOre 1\n"));
 
     static Container Box => Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.m_name == "Box");
     static Smelter Smelter => Object.FindObjectsByType<Smelter>(FindObjectsSortMode.None).Single();
@@ -19,16 +21,13 @@ public class StationTests
     [Fact]
     public void MachineMenuOpensAndMaxLoadsTheSmelterFromAnOwnChest()
     {
-        using var game = new GameSession(World);
+        using var game = new GameSession(ManyChests);
         game.Run("use Smelter1");
         var menu = game.Run("ui");
         Assert.Contains("Smelter1 — Materials\nLoaded: 0 / 10   ·   Can add: 10\n", menu);
-        Assert.Contains("[CopperOre 12]\n[+1]\n[+5]\n[+10]\n[Max]\n", menu);
+        Assert.Contains("[CopperOre 52]\n[+1]\n[+5]\n[+10]\n[Max]\n", menu);
 
         game.Run("click Max");
-        // The plugin confirms each insertion through a chest refresh under a per-frame time budget; when the
-        // budget runs out it stops with "insertion was not confirmed" and the player presses Max again.
-        for (int retry = 0; retry < 3 && game.Run("ui").Contains("insertion was not confirmed"); retry++) game.Run("click Max");
         game.Run("wait 1");
         var loaded = game.Run("ui");
         Assert.Contains("Loaded: 10 / 10   ·   Can add: 0\nAdded ", loaded);
@@ -41,7 +40,7 @@ public class StationTests
         Assert.Equal(10, Smelter.GetQueueSize());
         game.Run("key Escape");
         Assert.DoesNotContain("Smelter1 — Materials", game.Run("ui"));
-        Assert.Contains("(2 CopperOre left in chests)", game.Run("hover Smelter1"));
+        Assert.Contains("(42 CopperOre left in chests)", game.Run("hover Smelter1"));
     }
 
     [Fact]

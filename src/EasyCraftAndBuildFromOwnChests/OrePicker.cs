@@ -291,7 +291,7 @@ namespace EasyCraftAndBuildFromOwnChests
                     try{try{acceptedByEndpoint=endpoint.Insert(player,item);}
                     catch(System.Exception exception){if(ProcessorDebitException.WasNotDispatched(exception))queue.Cancel();throw;}}
                     finally{sending=false;Processors.PickerBatch=false;}
-                    Plugin.Cache.Flush(16);
+                    Plugin.Cache.Flush(int.MaxValue,false);
                     int consumed=inventoryBefore-Processors.Count(inventory,batchName,-1,true);
                     if(!acceptedByEndpoint||consumed!=1)
                     {if(consumed==0)queue.Cancel();status="Loading stopped: insertion was not confirmed.";batch=null;return;}

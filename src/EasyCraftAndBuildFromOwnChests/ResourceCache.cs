@@ -185,7 +185,7 @@ namespace EasyCraftAndBuildFromOwnChests
    }
    Flush(all?int.MaxValue:MaxPollChestsPerFrame);
   }
-  internal void Flush(int limit=16)
+  internal void Flush(int limit=16,bool budgeted=true)
   {
    // Nothing is refreshed while Plugin.Current is set, so no summary changes during an active
    // transaction.
@@ -193,16 +193,16 @@ namespace EasyCraftAndBuildFromOwnChests
    if(budgetFrame!=Time.frameCount){budgetFrame=Time.frameCount;refreshSpent=0;refreshCount=0;}
    // The budget is 32 refreshes and 1 ms per frame. The time limit only applies once one refresh
    // has run, so the first refresh of a frame always runs. Example: if that refresh takes 3 ms,
-   // every later Flush in the same frame returns here.
-   if(refreshCount>=MaxAutomaticRefreshesPerFrame||(refreshCount>0&&refreshSpent>=MaxAutomaticRefreshMillisecondsPerFrame))return;
+   // every later Flush in the same frame returns here. Flush(limit,false) skips both checks.
+   if(budgeted&&(refreshCount>=MaxAutomaticRefreshesPerFrame||(refreshCount>0&&refreshSpent>=MaxAutomaticRefreshMillisecondsPerFrame)))return;
    flushing=true;
    try
    {
     int done=0;
     while(dirty.Count>0&&done<limit)
     {
-     if(refreshCount>=MaxAutomaticRefreshesPerFrame)break;
-     if(refreshCount>0&&refreshSpent>=MaxAutomaticRefreshMillisecondsPerFrame)break;
+     if(budgeted&&refreshCount>=MaxAutomaticRefreshesPerFrame)break;
+     if(budgeted&&refreshCount>0&&refreshSpent>=MaxAutomaticRefreshMillisecondsPerFrame)break;
      var c=dirty.First.Value;dirty.RemoveFirst();var before=milliseconds();refreshCount++;done++;c.Dirty=false;
      try{Refresh(c);}
      catch(Exception ex)
