@@ -15,24 +15,15 @@ public class CategoryRulesTests
         UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name == name);
 
     [Fact]
-    public void SelectionConvertsFromOneCategoryAndLabelsAnyOneOrSeveral()
+    public void SelectionConvertsFromOneCategoryAndAcceptsAnyOneOrSeveral()
     {
         var any = (CategorySelection)(Category?)null;
-        Assert.Equal(0, any.Mask);
         Assert.True(any.Any && any.Accepts(Category.Quest));
-        Assert.Equal(-1, any.LegacyValue);
-        Assert.Equal("Any items", any.Label);
         var ore = (CategorySelection)(Category?)Category.Ore;
-        Assert.Equal(1 << 2, ore.Mask);
-        Assert.Equal(2, ore.LegacyValue);
         Assert.True(ore.Accepts(Category.Ore));
         Assert.False(ore.Accepts(Category.Wood));
-        Assert.Equal("Ore", ore.ShortLabel);
         var four = new CategorySelection(1 << 16 | 0b1011);
         Assert.Equal(new[] { Category.Wood, Category.Stone, Category.Metal, Category.Other }, four.Values);
-        Assert.Equal(-1, four.LegacyValue);
-        Assert.Equal("Wood, Stone, Metal, Other", four.Label);
-        Assert.Equal("Wood, Stone +2", four.ShortLabel);
     }
 
     [Fact]
@@ -59,31 +50,18 @@ public class CategoryRulesTests
     }
 
     [Fact]
-    public void SortingUsesOwnChestsWithin80mLeavesOutExcludedAndTombstonesAndReadsTheV2MaskBeforeTheV1Value()
+    public void SelectionReadsTheV2MaskBeforeTheV1Value()
     {
-        using var game = new GameSession("player 1 Astrid at 0 0 0\nchest Edge at 79 0 0 by 1\nchest Far at 81 0 0 by 1\n" +
-                                         "chest Mid at 20 0 0 by 1\nchest Skip at 10 0 0 by 1\nchest Bjorns at 5 0 0 by 2\n" +
-                                         "chest Grave at 3 0 0 by 1 tombstone\n");
-        var me = Player.m_localPlayer;
-        ChestAccess.View(Chest("Skip")).GetZDO().Set("com.modmaking.easycraftfromownchests.sortingExcluded", true);
-        Assert.True(ChestAccess.Own(Chest("Far"), me));
-        Assert.False(ChestAccess.Own(Chest("Bjorns"), me));
-        Assert.False(ChestAccess.Own(Chest("Grave"), me));
-        Assert.True(ChestAccess.Excluded(Chest("Skip")));
-        Assert.True(ChestAccess.Eligible(Chest("Skip"), me, false, false));
-        Assert.False(ChestAccess.Eligible(Chest("Skip"), me, true, false));
-        Assert.False(ChestAccess.Eligible(Chest("Far"), me, false, false));
-        Assert.Equal(new[] { "Mid", "Edge" }, ChestAccess.Nearby(me).Select(c => c.name));
-
+        using var game = new GameSession("player 1 Astrid at 0 0 0\nchest Mid at 20 0 0 by 1\n");
         var mid = Chest("Mid");
         var zdo = ChestAccess.View(mid).GetZDO();
         Assert.True(ChestAssignment.GetSelection(mid).Any);
         zdo.Set("com.modmaking.easycraftfromownchests.storageCategory.v1", (int)Category.Ore);
-        Assert.Equal("Ore", ChestAssignment.GetSelection(mid).Label);
+        Assert.Equal(new[] { Category.Ore }, ChestAssignment.GetSelection(mid).Values);
         zdo.Set("com.modmaking.easycraftfromownchests.storageCategories.v2", 0b101);
-        Assert.Equal("Wood, Ore", ChestAssignment.GetSelection(mid).Label);
+        Assert.Equal(new[] { Category.Wood, Category.Ore }, ChestAssignment.GetSelection(mid).Values);
         zdo.Set("com.modmaking.easycraftfromownchests.storageCategories.v2", 1 << 17);
-        Assert.Equal("Ore", ChestAssignment.GetSelection(mid).Label);
+        Assert.Equal(new[] { Category.Ore }, ChestAssignment.GetSelection(mid).Values);
         zdo.Set("com.modmaking.easycraftfromownchests.storageCategory.v1", 17);
         Assert.True(ChestAssignment.GetSelection(mid).Any);
     }

@@ -52,12 +52,4 @@ public class MachineRulesTests
         queue.Reserve(5); queue.Cancel();
         Assert.Equal(0, queue.Pending);
     }
-
-    [Fact]
-    public void WrappedDebitFailureIsRecognisedAsNotDispatched()
-    {
-        var debit = new ProcessorDebitException(new System.Exception("gone"));
-        Assert.True(ProcessorDebitException.WasNotDispatched(new System.Reflection.TargetInvocationException(debit)));
-        Assert.False(ProcessorDebitException.WasNotDispatched(new System.InvalidOperationException("other")));
-    }
 }

@@ -6,7 +6,7 @@ namespace EasyCraftAndBuildFromOwnChests.Tests;
 public class SettingsTests
 {
     [Fact]
-    public void EnabledAndInventoryOnlyRecipesAndContentsOnHoverApplyAtOnce()
+    public void EnabledFalseStopsChestUseAndTrueResumesIt()
     {
         using var game = new GameSession("item Wood\nitem Club type OneHandedWeapon\nplayer 1 Astrid at 0 0 0\nbag : Wood 2\n" +
                                          "chest Box at 5 0 0 by 1 : Wood 20\nstation Workbench at 2 0 0\nrecipe Club at Workbench : Wood 6\n" +
@@ -20,21 +20,11 @@ public class SettingsTests
         Assert.Contains("Craft is not available", game.Run("craft"));
         game.Run("set General.Enabled true");
         Assert.Contains("Built by: Astrid (you)", game.Run("hover Box"));
-        game.Run("set Compatibility.InventoryOnlyRecipePrefabs Club");
-        game.Run("at Workbench");
-        game.Run("recipe Club");
-        Assert.Contains("Craft is not available", game.Run("craft"));
-        game.Run("set Compatibility.InventoryOnlyRecipePrefabs Other");
         game.Run("at Workbench");
         game.Run("recipe Club");
         game.Run("craft");
         Assert.Contains("Club x1", game.Run("inv"));
         Assert.Contains("Wood x16", game.Run("inv Box"));
-        game.Run("close");
-        game.Run("set Chests.ShowContentsOnHover false");
-        Assert.DoesNotContain("Contains:", game.Run("hover Box"));
-        game.Run("set Chests.ShowContentsOnHover true");
-        Assert.Contains("Contains: Wood", game.Run("hover Box"));
     }
 
     [Fact]

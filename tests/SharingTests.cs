@@ -39,6 +39,24 @@ public class SharingTests
         Assert.Contains("Wood x40", game.Run("inv CaraChest"));
     }
 
+    [Fact]
+    public void CopyAndApplyGivesTheListToOwnChestsWithinTheRadiusOnly()
+    {
+        using var game = new GameSession("player 101 Astrid at 0 0 0\nplayer 202 Bjorn at 4 0 0\nchest Box at 3 0 0 by 101\n" +
+                                         "chest Near at 8 0 0 by 101\nchest Far at 15 0 0 by 101\n");
+        game.Run("hover Box");
+        game.Run("key F6");
+        game.Run("click bjorn");
+        game.Run("key F5");
+        game.Run("click Copy & apply");
+        game.Run("click Copy this list");
+        game.Run("click 10 m");
+        game.Run("click Apply");
+        Assert.Contains("Finished: 1 changed", game.Run("ui"));
+        Assert.Contains("\"members\":[\"202\"]", game.Run("zdo Near"));
+        Assert.DoesNotContain("easycraft_sharing", game.Run("zdo Far"));
+    }
+
     static string NamesFile => Path.Combine(BepInEx.Paths.ConfigPath, "EasyCraftPlayers", "known-names-v1.txt");
 
     static void InFreshConfig(Action test)

@@ -41,7 +41,6 @@ namespace BepInEx.Bootstrap
                     if (typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() is BepInPlugin meta)
                         found.Add((t, meta));
             }
-            log.LogInfo(found.Count + " plugins to load");
             foreach (var (type, meta) in found)
             {
                 if (PluginInfos.ContainsKey(meta.GUID)) { log.LogWarning("Skipping [" + meta.Name + "]: a plugin with GUID " + meta.GUID + " is already loaded"); continue; }
@@ -55,7 +54,6 @@ namespace BepInEx.Bootstrap
                 }
                 catch (Exception e) { log.LogError("Error loading [" + meta.Name + "]: " + e); }
             }
-            log.LogMessage("Chainloader startup complete");
         }
 
         // An assembly of the same name that is loaded, or that the program references, is used as it is.

@@ -20,7 +20,6 @@ namespace BepInEx.Configuration
         internal string Description { get; }
         internal abstract Type SettingType { get; }
         internal abstract object BoxedValue { get; set; }
-        internal abstract object DefaultBoxed { get; }
         internal abstract void Load(object stored);
 
         internal static string Write(object value, Type type) => value switch
@@ -50,9 +49,8 @@ namespace BepInEx.Configuration
     {
         T value;
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, description) { DefaultBoxed = defaultValue; value = defaultValue; }
+            : base(file, section, key, description) { value = defaultValue; }
         internal override Type SettingType => typeof(T);
-        internal override object DefaultBoxed { get; }
         public event EventHandler SettingChanged;
         public T Value
         {
@@ -133,12 +131,7 @@ namespace BepInEx.Configuration
                 {
                     var e = entries.FirstOrDefault(x => x.Section == section && x.Key == key);
                     if (e != null)
-                    {
                         foreach (var d in e.Description.Split('\n')) sb.Append("## ").Append(d.TrimEnd()).Append('\n');
-                        sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
-                        sb.Append("# Default value: ").Append(ConfigEntryBase.Write(e.DefaultBoxed, e.SettingType)).Append('\n');
-                        if (e.SettingType.IsEnum) sb.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(e.SettingType))).Append('\n');
-                    }
                     sb.Append(key).Append(" = ").Append(stored[(section, key)]).Append("\n\n");
                 }
             }

@@ -6,8 +6,7 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Error = 2, Warning = 4, Message = 8, Info = 16 }
+    public enum LogLevel { Error, Warning, Info }
 
     public static class Logger
     {
@@ -28,8 +27,7 @@ namespace BepInEx.Logging
             listening = true;
             UnityEngine.Application.logMessageReceived += (message, stack, type) =>
             {
-                var level = type == UnityEngine.LogType.Warning ? LogLevel.Warning : type == UnityEngine.LogType.Log ? LogLevel.Info : LogLevel.Error;
-                Write(level, "Unity Log", type == UnityEngine.LogType.Exception && !string.IsNullOrEmpty(stack) ? message + "\n" + stack : message);
+                Write(LogLevel.Error, "Unity Log", string.IsNullOrEmpty(stack) ? message : message + "\n" + stack);
             };
         }
     }
@@ -41,7 +39,6 @@ namespace BepInEx.Logging
         void Log(LogLevel level, object data) => Logger.Write(level, source, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
     }
 }

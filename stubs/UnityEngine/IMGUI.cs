@@ -82,7 +82,7 @@ namespace UnityEngine
             text ??= "";
             drawn.Add(new StandInDrawn("Button", text, enabled));
             if (!enabled) return false;
-            int i = clicks.FindIndex(c => text.Contains(c, StringComparison.Ordinal));
+            int i = clicks.IndexOf(text);
             if (i < 0) return false;
             clicks.RemoveAt(i);
             return true;

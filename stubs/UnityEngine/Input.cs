@@ -11,8 +11,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None, Backspace, Tab, Return, Escape, Space, Delete,
-        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         UpArrow, DownArrow, RightArrow, LeftArrow,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift, LeftShift, LeftControl
@@ -20,7 +18,6 @@ namespace UnityEngine
 
     public static class Input
     {
-        public static bool GetKey(KeyCode key) => InputState.Now.Contains(InputState.Id(key));
         public static bool GetKeyDown(KeyCode key) => InputState.Now.Contains(InputState.Id(key));
     }
 
@@ -36,7 +33,6 @@ namespace UnityEngine
             var n = code.ToString();
             if (code == KeyCode.Return) n = nameof(Key.Enter);
             else if (code == KeyCode.LeftControl) n = nameof(Key.LeftCtrl);
-            else if (n.StartsWith("Alpha")) n = "Digit" + n.Substring(5);
             return "key:" + n;
         }
         internal static void BeginFrame()
@@ -57,8 +53,6 @@ namespace UnityEngine.InputSystem
     {
         None, Space, Enter, Tab, Backspace, Escape, Delete,
         LeftArrow, RightArrow, UpArrow, DownArrow, LeftShift, RightShift, LeftCtrl,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
@@ -92,18 +86,15 @@ namespace UnityEngine.InputSystem
         static readonly Gamepad instance = new Gamepad();
         // Null until the host presses a pad button; then a pad stays connected.
         public static Gamepad current => InputState.padConnected ? instance : null;
-        internal static readonly string[] ButtonNames = { "LB", "RB", "LT", "RT", "A", "B", "X", "Y", "Start", "Select", "LS", "RS", "DpadUp", "DpadDown", "DpadLeft", "DpadRight" };
+        internal static readonly string[] ButtonNames = { "LB", "RB", "A", "B", "X", "Y", "Start", "LS", "RS", "DpadUp", "DpadDown", "DpadLeft", "DpadRight" };
         static ButtonControl Pad(string name) => new ButtonControl("pad:" + name);
         public ButtonControl leftShoulder { get; } = Pad("LB");
         public ButtonControl rightShoulder { get; } = Pad("RB");
-        public ButtonControl leftTrigger { get; } = Pad("LT");
-        public ButtonControl rightTrigger { get; } = Pad("RT");
         public ButtonControl buttonSouth { get; } = Pad("A");
         public ButtonControl buttonEast { get; } = Pad("B");
         public ButtonControl buttonWest { get; } = Pad("X");
         public ButtonControl buttonNorth { get; } = Pad("Y");
         public ButtonControl startButton { get; } = Pad("Start");
-        public ButtonControl selectButton { get; } = Pad("Select");
         public ButtonControl leftStickButton { get; } = Pad("LS");
         public ButtonControl rightStickButton { get; } = Pad("RS");
         public DpadControl dpad { get; } = new DpadControl(Pad("DpadUp"), Pad("DpadDown"), Pad("DpadLeft"), Pad("DpadRight"));

@@ -97,7 +97,7 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Exception }
 
     public static class Application
     {
@@ -114,9 +114,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(message?.ToString(), "", LogType.Log);
-        public static void LogWarning(object message) => Application.Log(message?.ToString(), "", LogType.Warning);
-        public static void LogError(object message) => Application.Log(message?.ToString(), "", LogType.Error);
         public static void LogException(Exception e) => Application.Log(e.GetType().FullName + ": " + e.Message, e.StackTrace ?? "", LogType.Exception);
     }
 }

@@ -20,9 +20,8 @@ namespace TMPro
     {
         static Material defaultMaterial;
         static Material DefaultMaterial => defaultMaterial ??= new Material("Default SDF Material",
-            "_FaceColor", "_OutlineColor", "_OutlineWidth", "_UnderlayColor", "_UnderlayOffsetX", "_UnderlayOffsetY", "_UnderlayDilate", "_UnderlaySoftness");
+            "_OutlineColor", "_OutlineWidth", "_UnderlayColor", "_UnderlayOffsetX", "_UnderlayOffsetY", "_UnderlayDilate", "_UnderlaySoftness");
         Material shared;
-        internal int meshPaddingUpdates;
 
         public string text { get; set; } = "";
         public TMP_FontAsset font { get; set; }
@@ -39,7 +38,7 @@ namespace TMPro
         public TextOverflowModes overflowMode { get; set; }
         public float lineSpacing { get; set; }
 
-        public void UpdateMeshPadding() => meshPaddingUpdates++;
+        public void UpdateMeshPadding() { }
 
         // Width and height the text needs, wrapped at `width` when wrapping is on.
         public Vector2 GetPreferredValues(string value, float width, float height)

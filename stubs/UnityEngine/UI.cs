@@ -147,12 +147,7 @@ namespace UnityEngine.UI
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
-        // Blends the width and height ratios on a log scale.
-        internal float Factor()
-        {
-            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return 1;
-            float w = MathF.Log2(Screen.width / referenceResolution.x), h = MathF.Log2(Screen.height / referenceResolution.y);
-            return MathF.Pow(2, w + (h - w) * matchWidthOrHeight);
-        }
+        // Scales by the screen height alone, as the plugin's scaler asks (matchWidthOrHeight 1).
+        internal float Factor() => uiScaleMode == ScaleMode.ScaleWithScreenSize ? Screen.height / referenceResolution.y : 1;
     }
 }

@@ -9,7 +9,7 @@ using StandIn;
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "", m_description = "";
+    public string m_name = "";
     public Requirement[] m_resources = new Requirement[0];
     public CraftingStation m_craftingStation;
     long m_creator;
@@ -128,7 +128,7 @@ public class Hud : MonoBehaviour
 
     void SetupPieceInfo(Piece piece)
     {
-        m_pieceDescription.text = piece.m_name + (piece.m_description.Length > 0 ? "\n" + piece.m_description : "");
+        m_pieceDescription.text = piece.m_name;
         int shown = 0;
         foreach (var req in piece.m_resources)
         {

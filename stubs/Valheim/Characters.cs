@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public interface Hoverable { string GetHoverText(); string GetHoverName(); }
+public interface Hoverable { string GetHoverText(); }
 
 public class Game { public static int m_worldLevel; }
 
@@ -28,7 +28,7 @@ public class TerrainModifier
 
 public class Skills
 {
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crossbows, Unarmed, Pickaxes, WoodCutting, Cooking, Farming, Fishing }
+    public enum SkillType { None, Cooking }
 }
 
 public class MessageHud

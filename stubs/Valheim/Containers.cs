@@ -63,8 +63,6 @@ public class Container : MonoBehaviour, Hoverable
         return true;
     }
 
-    public string GetHoverName() => m_name;
-
     public string GetHoverText()
     {
         if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, 0f, false))

@@ -10,9 +10,9 @@ public class ZInput : MonoBehaviour
     public static ZInput instance;
     static bool s_gamepad;
     static readonly Key[] s_keys = (Key[])Enum.GetValues(typeof(Key));
-    static readonly string[] s_buttons = { "JoyButtonA", "JoyButtonB", "JoyButtonX", "JoyButtonY", "JoyLBumper", "JoyRBumper", "JoyLTrigger",
-        "JoyRTrigger", "JoyStart", "JoyBack", "JoyLStick", "JoyRStick", "JoyDPadUp", "JoyDPadDown", "JoyDPadLeft", "JoyDPadRight" };
-    static readonly string[] s_labels = { "A", "B", "X", "Y", "LB", "RB", "LT", "RT", "Start", "Select", "LS", "RS", "↑", "↓", "←", "→" };
+    static readonly string[] s_buttons = { "JoyButtonA", "JoyButtonB", "JoyButtonX", "JoyButtonY", "JoyLBumper", "JoyRBumper",
+        "JoyStart", "JoyDPadUp", "JoyDPadDown", "JoyDPadLeft", "JoyDPadRight" };
+    static readonly string[] s_labels = { "A", "B", "X", "Y", "LB", "RB", "Start", "↑", "↓", "←", "→" };
 
     void Awake() { instance = this; s_gamepad = false; }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -36,12 +36,7 @@ public class ZInput : MonoBehaviour
             case "JoyButtonY": return pad.buttonNorth;
             case "JoyLBumper": return pad.leftShoulder;
             case "JoyRBumper": return pad.rightShoulder;
-            case "JoyLTrigger": return pad.leftTrigger;
-            case "JoyRTrigger": return pad.rightTrigger;
             case "JoyStart": return pad.startButton;
-            case "JoyBack": return pad.selectButton;
-            case "JoyLStick": return pad.leftStickButton;
-            case "JoyRStick": return pad.rightStickButton;
             case "JoyDPadUp": return pad.dpad.up;
             case "JoyDPadDown": return pad.dpad.down;
             case "JoyDPadLeft": return pad.dpad.left;
@@ -59,16 +54,15 @@ public class ZInput : MonoBehaviour
     public static bool GetMouseButtonDown(int button) => button == 0 && Mouse.current.leftButton.wasPressedThisFrame;
     public static bool GetMouseButtonUp(int button) => button == 0 && Mouse.current.leftButton.wasReleasedThisFrame;
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     // The stand-in pad has buttons only; its sticks and triggers rest at zero.
-    public static float GetJoyLeftStickX(bool smooth = false) => 0f;
-    public static float GetJoyLeftStickY(bool smooth = true) => 0f;
-    public static float GetJoyRightStickX(bool smooth = false) => 0f;
-    public static float GetJoyRightStickY(bool smooth = true) => 0f;
-    public static float GetJoyLTrigger(bool smooth = false) => GetButton("JoyLTrigger") ? 1f : 0f;
-    public static float GetJoyRTrigger(bool smooth = false) => GetButton("JoyRTrigger") ? 1f : 0f;
-    public static Vector2 GetJoyLeftStick(bool smooth = false) => Vector2.zero;
-    public static Vector2 GetJoyRightStick(bool smooth = false) => Vector2.zero;
+    public static float GetJoyLeftStickX() => 0f;
+    public static float GetJoyLeftStickY() => 0f;
+    public static float GetJoyRightStickX() => 0f;
+    public static float GetJoyRightStickY() => 0f;
+    public static float GetJoyLTrigger() => 0f;
+    public static float GetJoyRTrigger() => 0f;
+    public static Vector2 GetJoyLeftStick() => Vector2.zero;
+    public static Vector2 GetJoyRightStick() => Vector2.zero;
     public static float GetMouseScrollWheel() => Mouse.current.scroll.ReadValue().y;
     public static Vector2 GetMouseDelta() => Mouse.current.delta.ReadValue();
 

@@ -75,7 +75,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public string GetName() => m_name;
 
     public void Changed(bool dropped, bool added) => m_onChanged?.Invoke();
 

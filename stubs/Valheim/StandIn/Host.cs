@@ -331,9 +331,11 @@ namespace StandIn
                 Frames(Settle);
                 return;
             }
-            if (!StandInLoop.Drawn.Any(d => d.Kind != "Label" && d.Text != null && d.Text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0))
-                throw new InvalidOperationException("no visible button " + label);
-            StandInLoop.QueueClick(label);
+            var drawn = StandInLoop.Drawn.Where(d => d.Kind == "Button").Select(d => d.Text).ToList();
+            var text = drawn.FirstOrDefault(t => string.Equals(t, label, StringComparison.OrdinalIgnoreCase))
+                ?? drawn.FirstOrDefault(t => t.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
+                ?? throw new InvalidOperationException("no visible button " + label);
+            StandInLoop.QueueClick(text);
             Frames(1 + Settle);
         }
 
