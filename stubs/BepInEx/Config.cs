@@ -22,7 +22,7 @@ namespace BepInEx.Configuration
         internal abstract object BoxedValue { get; set; }
         internal abstract void Load(object stored);
 
-        internal static string Write(object value, Type type) => value switch
+        internal static string Write(object value) => value switch
         {
             null => "",
             string s => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r"),
@@ -122,7 +122,7 @@ namespace BepInEx.Configuration
 
         internal void Save()
         {
-            foreach (var e in entries) stored[(e.Section, e.Key)] = ConfigEntryBase.Write(e.BoxedValue, e.SettingType);
+            foreach (var e in entries) stored[(e.Section, e.Key)] = ConfigEntryBase.Write(e.BoxedValue);
             var sb = new StringBuilder();
             foreach (var group in stored.Keys.GroupBy(k => k.Item1).OrderBy(g => g.Key, StringComparer.Ordinal))
             {

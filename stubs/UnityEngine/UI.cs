@@ -1,6 +1,5 @@
 // Stand-in for Unity's uGUI (UnityEngine.UI, UnityEngine.EventSystems, UnityEngine.Events): graphics,
 // buttons, scroll rects, layout flags and the canvas scaler. Written from the plugin's calls; not the real engine.
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine.Events;
