@@ -25,6 +25,7 @@ public sealed class LootController : MonoBehaviour
     internal static float BlockUntil;
     Player session;
     Coroutine job;
+    IEnumerator run;
     Harmony harmony;
     bool cancelled, faulted;
     ConfigEntry<SortKey> sortKey;
@@ -408,7 +409,7 @@ public sealed class LootController : MonoBehaviour
         cancelled = false;
         Busy = true;
         Marking = false;
-        job = StartCoroutine(Run(chests, send, reorganize, Player.m_localPlayer));
+        job = StartCoroutine(run = Run(chests, send, reorganize, Player.m_localPlayer));
     }
 
     IEnumerator Run(List<Container> chests, bool send, bool reorganize, Player p)
@@ -661,6 +662,9 @@ public sealed class LootController : MonoBehaviour
             BlockUntil = Time.unscaledTime + .2f;
             Status = "Cancelled. No remaining work will run.";
         }
+
+        // A stopped coroutine skips its using and finally blocks; disposing it runs them.
+        (run as IDisposable)?.Dispose();
     }
 
     internal static void Warn(string message, Exception e)
