@@ -8,10 +8,8 @@
  * screen box, trying the previous placement first. All state is static and shared: Dispose resets
  * it, while Hide only deactivates the block.
  */
-using BepInEx;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -4,8 +4,6 @@
  * Nothing is added when no rows qualify.
  */
 using System.Collections.Generic;
-using TMPro;
-using UnityEngine;
 namespace EasyCraftAndBuildFromOwnChests
 {
  internal static class HoeStock

@@ -3,12 +3,9 @@
  * and log. Stop shuts it down, destroys it and clears the field, and it does nothing when no
  * controller exists.
  */
-using System;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using CleanLoot;
-using UnityEngine;
 
 namespace EasyCraftAndBuildFromOwnChests
 {

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using UnityEngine;
-using Random=UnityEngine.Random;
-using Debug=UnityEngine.Debug;
 namespace EasyCraftAndBuildFromOwnChests {
 static class Patches {
   static void Hook(Harmony h,MethodBase method,Type callbacks,string pre=null,string post=null,

@@ -6,10 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
-using HarmonyLib;
-using UnityEngine;
 
 namespace EasyCraftAndBuildFromOwnChests
 {

@@ -1,15 +1,9 @@
-using BepInEx;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
-using BepInEx.Bootstrap;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 namespace EasyCraftAndBuildFromOwnChests {
  internal static class SharingUi {
   static Container chest;

@@ -100,7 +100,4 @@ namespace UnityEngine
         public static float Min(params float[] v) { float m = v[0]; foreach (var f in v) m = Min(m, f); return m; }
         internal static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
-
-    // The plugin names this type in a using alias only; nothing on it is called.
-    public static class Random { }
 }
