@@ -12,7 +12,7 @@ namespace EasyCraftAndBuildFromOwnChests
   {
    var hud=hudObject as Hud;
    if(!Plugin.Running||!hud||!piece||!Player.m_localPlayer||!hud.m_pieceDescription)return;
-   var inv=((Humanoid)Player.m_localPlayer).GetInventory();var seen=new HashSet<string>();var rows=new List<string>();
+   var inv=Player.m_localPlayer.GetInventory();var seen=new HashSet<string>();var rows=new List<string>();
    foreach(var r in piece.m_resources)
    {
     var item=r.m_resItem;

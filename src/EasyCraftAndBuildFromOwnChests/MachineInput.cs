@@ -35,7 +35,7 @@ internal sealed class MachineInput
     input = sw;
   }
   internal ZNetView View => Field<ZNetView>(Station, "m_nview");
-  internal bool Valid => (bool)Station && (bool)View && View.IsValid();
+  internal bool Valid => Station && View && View.IsValid();
   internal string Title => Localization.instance.Localize(Field<string>(Station, "m_name")) + (Fuel ? " — Fuel" : Station is Turret ? " — Ammo" : " — Materials");
   internal int Maximum { get
   {

@@ -4,12 +4,12 @@ namespace EasyCraftAndBuildFromOwnChests;
 
 internal static class MachineTooltips
 {
-    private static readonly System.Reflection.FieldInfo? Tooltip = HarmonyLib.AccessTools.Field(typeof(UITooltip), "m_tooltip");
+    private static readonly System.Reflection.FieldInfo Tooltip = HarmonyLib.AccessTools.Field(typeof(UITooltip), "m_tooltip");
 
-    internal static void AfterTooltipUpdate(GameObject? ___m_tooltip)
+    internal static void AfterTooltipUpdate(GameObject ___m_tooltip)
     {
-        if (OrePicker.Visible && ___m_tooltip && ___m_tooltip!.activeSelf)
-            ___m_tooltip!.SetActive(false);
+        if (OrePicker.Visible && ___m_tooltip && ___m_tooltip.activeSelf)
+            ___m_tooltip.SetActive(false);
     }
 
     internal static void Tick()

@@ -9,7 +9,7 @@ namespace EasyCraftAndBuildFromOwnChests;
 
 internal static class NativeMenu
 {
-    internal static Button? Template(InventoryGui gui)
+    internal static Button Template(InventoryGui gui)
     {
         return AccessTools.Field(typeof(InventoryGui), "m_takeAllButton").GetValue(gui) as Button;
     }
@@ -32,28 +32,28 @@ internal static class NativeMenu
         rect.sizeDelta = new Vector2(width, height);
     }
 
-    internal static void Image(GameObject go, Image? from, Color fallback)
+    internal static void Image(GameObject go, Image from, Color fallback)
     {
         Image target = go.AddComponent<Image>();
-        if (from && from!.sprite)
+        if (from && from.sprite)
         {
-            target.sprite = from!.sprite;
-            target.type = from!.type;
-            target.color = from!.color;
-            target.pixelsPerUnitMultiplier = from!.pixelsPerUnitMultiplier;
+            target.sprite = from.sprite;
+            target.type = from.type;
+            target.color = from.color;
+            target.pixelsPerUnitMultiplier = from.pixelsPerUnitMultiplier;
             return;
         }
 
         target.color = fallback;
     }
 
-    internal static Image? Background(InventoryGui gui)
+    internal static Image Background(InventoryGui gui)
     {
-        RectTransform? player = AccessTools.Field(typeof(InventoryGui), "m_player").GetValue(gui) as RectTransform;
+        RectTransform player = AccessTools.Field(typeof(InventoryGui), "m_player").GetValue(gui) as RectTransform;
         if (!player)
             return null;
 
-        return player!.GetComponentsInChildren<Image>(true)
+        return player.GetComponentsInChildren<Image>(true)
             .Where(i => i.sprite && i.rectTransform.rect.width >= 200f && i.rectTransform.rect.height >= 100f)
             .OrderByDescending(i => i.rectTransform.rect.width * i.rectTransform.rect.height)
             .FirstOrDefault();
@@ -68,8 +68,8 @@ internal static class NativeMenu
         panel.color = new Color(0.18f, 0.115f, 0.065f, 1f);
         panel.raycastTarget = true;
 
-        Image? background = Background(gui);
-        if (background && background!.sprite)
+        Image background = Background(gui);
+        if (background && background.sprite)
         {
             GameObject source = Rect(go.transform, "Native panel texture");
             Stretch(source, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
@@ -103,15 +103,15 @@ internal static class NativeMenu
         image.raycastTarget = false;
     }
 
-    internal static TMP_Text Text(Transform parent, TMP_Text? template, string name, float size, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
+    internal static TMP_Text Text(Transform parent, TMP_Text template, string name, float size, TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
     {
         GameObject go = Rect(parent, name);
         go.SetActive(false);
         TextMeshProUGUI text = go.AddComponent<TextMeshProUGUI>();
         if (template)
         {
-            text.font = template!.font;
-            text.fontSharedMaterial = template!.fontSharedMaterial;
+            text.font = template.font;
+            text.fontSharedMaterial = template.fontSharedMaterial;
         }
         text.fontSize = size;
         text.color = new Color(0.98f, 0.95f, 0.86f, 1f);
@@ -123,21 +123,21 @@ internal static class NativeMenu
         return text;
     }
 
-    internal static Button Button(Transform parent, Button? template, string name, Action action)
+    internal static Button Button(Transform parent, Button template, string name, Action action)
     {
         return Button(parent, template, name, action, false);
     }
 
-    internal static Button Button(Transform parent, Button? template, string name, Action action, bool machine)
+    internal static Button Button(Transform parent, Button template, string name, Action action, bool machine)
     {
         GameObject go = Rect(parent, name);
-        Image(go, template!.GetComponent<Image>(), new Color(0.20f, 0.17f, 0.12f, 1f));
+        Image(go, template.GetComponent<Image>(), new Color(0.20f, 0.17f, 0.12f, 1f));
         Button button = machine ? go.AddComponent<MachineMenuButton>() : go.AddComponent<Button>();
         button.targetGraphic = go.GetComponent<Image>();
-        button.colors = template!.colors;
+        button.colors = template.colors;
         button.navigation = new Navigation { mode = Navigation.Mode.None };
         button.onClick.AddListener(() => action());
-        RectTransform label = (RectTransform)Text(go.transform, template!.GetComponentInChildren<TMP_Text>(true), "Label", 22f, TextAlignmentOptions.Center).transform;
+        RectTransform label = (RectTransform)Text(go.transform, template.GetComponentInChildren<TMP_Text>(true), "Label", 22f, TextAlignmentOptions.Center).transform;
         label.anchorMin = Vector2.zero;
         label.anchorMax = Vector2.one;
         label.offsetMin = new Vector2(5f, 2f);

@@ -37,7 +37,7 @@ namespace EasyCraftAndBuildFromOwnChests
             float wheelY=mouse.scroll.ReadValue().y;
             if(wheelY!=0&&Contains(nativeViewport,position)){ pointer.Cancel(); scroll.y=Mathf.Clamp(scroll.y-Math.Sign(wheelY)*RowHeight,0,Math.Max(0,(choices.Count-5)*RowHeight)); settingScroll=true; nativeScroll.verticalNormalizedPosition=choices.Count>5?1-(scroll.y/((choices.Count-5)*RowHeight)):1; settingScroll=false; nextNativeRefresh=0; }
             var target=PointerTarget(position);
-            if(target){var button=target as Button;if(!button.IsActive()||!button.IsInteractable())target=null;}
+            if(target&&(!target.IsActive()||!target.IsInteractable()))target=null;
             MachineMenuButton release=pointer.Step(target,target?target.Binding:null,position.x,position.y,mouse.leftButton.wasPressedThisFrame,mouse.leftButton.wasReleasedThisFrame,mouse.leftButton.isPressed,Time.unscaledTime>=readyAt);
             if(release)release.onClick.Invoke();
         }

@@ -71,7 +71,7 @@ public sealed class Plugin : BaseUnityPlugin {
     }
     public static int BuildCount(Inventory inventory, string name, int quality, bool world) {
         int local = inventory.CountItems(name, quality, world);
-        return Running && Player.m_localPlayer && inventory == ((Humanoid)Player.m_localPlayer).GetInventory()
+        return Running && Player.m_localPlayer && inventory == Player.m_localPlayer.GetInventory()
             ? checked(local + Cache.Count(name, quality, world)) : local;
     }
     public static bool BuildHave(Inventory inventory, string name, bool world) => BuildCount(inventory, name, -1, world) > 0;
@@ -183,7 +183,7 @@ public sealed class Plugin : BaseUnityPlugin {
     }
     internal static bool Running => installed && !faulted && Enabled != null && Enabled.Value;
     internal static bool Active { get { var p = Player.m_localPlayer; return Running && p &&
-        (((Character)p).InPlaceMode() ||
+        (p.InPlaceMode() ||
         (p.GetCurrentCraftingStation() && (opening > 0 || panelDepth > 0 || InventoryGui.IsVisible()))); } }
 
     void Awake() {
@@ -305,7 +305,7 @@ public sealed class Plugin : BaseUnityPlugin {
             Tell("Craft cancelled: required chest is busy, inaccessible, or its materials changed.");
         } else if (Time.unscaledTime >= nextCraftNotice) { Tell("Preparing chest materials…"); nextCraftNotice = Time.unscaledTime + 3; }
     }
-    static bool Combine(Inventory inventory) => Running && Player.m_localPlayer && inventory == ((Humanoid)Player.m_localPlayer).GetInventory() &&
+    static bool Combine(Inventory inventory) => Running && Player.m_localPlayer && inventory == Player.m_localPlayer.GetInventory() &&
         (BuildDisplayDepth > 0 || (SuppressCount == 0 && Active));
     public static int Count(Inventory inventory, string name, int quality, bool world) {
         int local = inventory.CountItems(name, quality, world); if (!Combine(inventory)) return local;
@@ -324,7 +324,7 @@ public sealed class Plugin : BaseUnityPlugin {
         return null;
     }
     public static void Remove(Inventory inventory, string name, int amount, int quality, bool world) {
-        if (Current == null || inventory != ((Humanoid)Current.Player).GetInventory()) { inventory.RemoveItem(name, amount, quality, world); return; }
+        if (Current == null || inventory != Current.Player.GetInventory()) { inventory.RemoveItem(name, amount, quality, world); return; }
         Current.Remove(inventory, name, amount, quality, world);
     }
     public static bool ItemCheated(Inventory inventory, Piece.Requirement[] requirements, int quality, bool world) {

@@ -22,7 +22,7 @@ namespace EasyCraftAndBuildFromOwnChests
   internal string Name;internal int Quality;internal bool World;
   internal ResourceKey(string name,int quality,bool world){Name=name;Quality=quality;World=world;}
   public bool Equals(ResourceKey other){return Name==other.Name&&Quality==other.Quality&&World==other.World;}
-  public override bool Equals(object obj){return obj is ResourceKey&&Equals((ResourceKey)obj);}
+  public override bool Equals(object obj){return obj is ResourceKey other&&Equals(other);}
   /// <summary>
   /// Example: for a name hash h, quality 2 and World true, the result is ((h*397)^2)*31+1.
   /// </summary>

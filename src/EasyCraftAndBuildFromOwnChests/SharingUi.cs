@@ -28,7 +28,7 @@ namespace EasyCraftAndBuildFromOwnChests {
     Filter();
    }
   }
-  internal static bool Visible=>(bool)chest && PickerInput.SharingOpen;
+  internal static bool Visible=>chest && PickerInput.SharingOpen;
   static bool Own(Container c){Piece p=c?StorageIdentity.Piece(c):null;return p&&Player.m_localPlayer&&p.GetCreator()!=0&&p.GetCreator()==Player.m_localPlayer.GetPlayerID()&&!c.GetComponent<TombStone>();}
   internal static string Hover(Container c,string text){
    if(!Plugin.Running||!c)return text;
