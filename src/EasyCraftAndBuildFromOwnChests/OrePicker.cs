@@ -275,7 +275,7 @@ namespace EasyCraftAndBuildFromOwnChests
                         queue.Cancel();
                     }
                     if(batch.Remaining<=0){status="Added "+batch.Sent+".";batch=null;return;}
-                    Plugin.Cache.Poll(false);Plugin.Cache.Flush(16);
+                    Plugin.Cache.Poll(false);Plugin.Cache.Flush();
                     var inventory=player.GetInventory();
                     if(!ResourceDemand.Prepare(new ResourceKey(batchName,-1,true),1)){status="Preparing chest materials…";if(Time.unscaledTime>=chestDeadline){status="Chest busy or unavailable. Added "+batch.Sent+".";batch=null;}return;}chestDeadline=Time.unscaledTime+8;
                     var item=inventory.GetAllItems().FirstOrDefault(x=>x.m_stack>0&&x.m_shared.m_name==batchName&&x.m_worldLevel>=Game.m_worldLevel)??ResourceDemand.FirstOwned(new ResourceKey(batchName,-1,true));

@@ -64,7 +64,7 @@ public sealed class Plugin : BaseUnityPlugin {
         internal float OwnedSince = -1f;
     }
 
-    internal static void BeginBuildDisplay() { BuildDisplayDepth++; if (Running && Current == null) Cache.Flush(16); }
+    internal static void BeginBuildDisplay() { BuildDisplayDepth++; if (Running && Current == null) Cache.Flush(); }
     internal static void EndBuildDisplay() => BuildDisplayDepth = Math.Max(0, BuildDisplayDepth - 1);
     internal static void PrepareHammer() {
         if (Running && Player.m_localPlayer && Current == null) { SharingService.RequestUse(); Cache.Poll(true); }
@@ -259,7 +259,7 @@ public sealed class Plugin : BaseUnityPlugin {
             if (Instance) Instance.Logger.LogInfo("[station] " + Player.m_localPlayer.GetCurrentCraftingStation().name +
                 ": " + Cache.Chests.Count(c => c.Ready) + "/" + Cache.Chests.Count + " loaded chest candidates ready; range=200m; own/shared; any usable station.");
     }
-    internal static void BeginPanel() { panelDepth++; DisplayExcluded = false; if (Running && Current == null) Cache.Flush(16); }
+    internal static void BeginPanel() { panelDepth++; DisplayExcluded = false; if (Running && Current == null) Cache.Flush(); }
     internal static void EndPanel(InventoryGui gui) { try { UpdateSelection(gui); } finally { panelDepth = Math.Max(0, panelDepth - 1); } }
     internal static bool RecipeAllowed(Recipe recipe) => recipe && recipe.m_item && !exclusions.Contains(recipe.m_item.gameObject.name);
     internal static void UpdateSelection(InventoryGui gui) {

@@ -172,7 +172,7 @@ namespace EasyCraftAndBuildFromOwnChests
    bool active=Plugin.Active||OrePicker.Visible||Time.unscaledTime<watchUntil||ResourceDemand.Pending;
    if(!all&&!active)return;
    // Between 0.1 s poll ticks, queued refreshes are still drained.
-   if(!all&&Time.unscaledTime<nextPoll){Flush(ResourceCache.MaxPollChestsPerFrame);return;}
+   if(!all&&Time.unscaledTime<nextPoll){Flush(MaxPollChestsPerFrame);return;}
    nextPoll=Time.unscaledTime+0.1f;
    int max=all?Chests.Count:Math.Min(MaxPollChestsPerFrame,Chests.Count);
    for(int n=0;n<max&&Chests.Count>0;n++)
@@ -184,7 +184,7 @@ namespace EasyCraftAndBuildFromOwnChests
    }
    Flush(all?int.MaxValue:MaxPollChestsPerFrame);
   }
-  internal void Flush(int limit=16,bool budgeted=true)
+  internal void Flush(int limit=MaxPollChestsPerFrame,bool budgeted=true)
   {
    // Nothing is refreshed while Plugin.Current is set, so no summary changes during an active
    // transaction.

@@ -72,7 +72,7 @@ namespace EasyCraftAndBuildFromOwnChests {
             Tuple<string,long,ShareChest> parsed;
             if (records.TryGetValue(id, out parsed) && parsed.Item1==json && parsed.Item2==creator) return parsed.Item3;
             ShareChest result = null; string reason = "record too large";
-            try { if (json.Length>0 && json.Length<=16384) { result = JsonUtility.FromJson<ShareChest>(json); if (!SharingRecord.Bind(result,id,creator,out reason)) result=null; } }
+            try { if (json.Length>0 && json.Length<=SharingRecord.MaximumLength) { result = JsonUtility.FromJson<ShareChest>(json); if (!SharingRecord.Bind(result,id,creator,out reason)) result=null; } }
             catch { result = null; reason = "malformed sharing JSON"; }
             if (result!=null) MergeRecord(result);
             else if (json.Length>0 && creator!=0) Plugin.Warn("[sharing.read] chest=" + id + " rejected: " + reason + "; saved data unchanged.", null);
@@ -137,7 +137,7 @@ namespace EasyCraftAndBuildFromOwnChests {
                 MergeRecord(record); SharePerson[] names=SharingRoster.Snapshot(roster.people,record);
                 if (record.players != null && names.Length == record.players.Length && names.All(p => record.players.Any(old => old != null && old.key==p.key && old.name==p.name))) continue;
                 var next=new ShareChest{ id=record.id, owner=record.owner, creator=record.creator, revision=record.revision, members=record.members, players=names };
-                var json=JsonUtility.ToJson(next); if (json.Length<=16384) c.View.GetZDO().Set(DataKey,json);
+                var json=JsonUtility.ToJson(next); if (json.Length<=SharingRecord.MaximumLength) c.View.GetZDO().Set(DataKey,json);
             }
         }
         static void LoadRoster() {
@@ -188,7 +188,7 @@ namespace EasyCraftAndBuildFromOwnChests {
             var me=roster.people.FirstOrDefault(p=>p.character==Player.m_localPlayer.GetPlayerID());
             var saved=SharingPolicy.Edit(database,ChestId(c.Container),c.Piece.GetCreator(),me,revision,members);
             saved.players=SharingRoster.Snapshot(roster.people,saved);
-            string json=JsonUtility.ToJson(saved); if (json.Length>16384) throw new InvalidOperationException("Sharing list is too large to save; existing access is unchanged.");
+            string json=JsonUtility.ToJson(saved); if (json.Length>SharingRecord.MaximumLength) throw new InvalidOperationException("Sharing list is too large to save; existing access is unchanged.");
             c.View.GetZDO().Set(DataKey,json); SaveRoster(); Plugin.Cache.Dirty(c); Plugin.Cache.PanelDirty=true;
             return saved;
         }

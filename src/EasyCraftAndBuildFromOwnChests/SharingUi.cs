@@ -157,9 +157,8 @@ namespace EasyCraftAndBuildFromOwnChests {
    small=MenuTheme.Label(19);
    button=MenuTheme.Button();
   }
-  static void Fill(Rect rect,Color color){Color old=GUI.color;GUI.color=color;GUI.DrawTexture(rect,Texture2D.whiteTexture);GUI.color=old;}
   static bool ToolButton(Rect rect,string text,int focus,bool enabled=true){
-   if(row==focus)Fill(new Rect(rect.x-3,rect.y-3,rect.width+6,rect.height+6),new Color(.8f,.59f,.24f));
+   if(row==focus)MenuTheme.Fill(new Rect(rect.x-3,rect.y-3,rect.width+6,rect.height+6),new Color(.8f,.59f,.24f));
    bool old=GUI.enabled;GUI.enabled=old&&enabled&&!pending&&!SharingBatch.Running;
    bool pressed=GUI.Button(rect,text,button);GUI.enabled=old;
    if(pressed){row=focus;Action(focus);}
@@ -167,7 +166,7 @@ namespace EasyCraftAndBuildFromOwnChests {
   }
   static void DrawPlayers(){
    searchFocused=false;
-   if(row==0)Fill(new Rect(21,101,738,42),new Color(.3f,.24f,.12f));
+   if(row==0)MenuTheme.Fill(new Rect(21,101,738,42),MenuTheme.Selection);
    if(GUI.Button(new Rect(24,104,624,36),string.IsNullOrEmpty(search)?"Search players…":"Search: "+search,button)){row=0;OpenSearch();}
    if(GUI.Button(new Rect(660,104,96,36),"Clear",button)){search="";Filter();}
    GUI.Label(new Rect(24,149,732,28),selected.Count+" selected · offline players included",small);
@@ -175,7 +174,7 @@ namespace EasyCraftAndBuildFromOwnChests {
    try{
     if(visible.Length==0)GUI.Label(new Rect(12,14,678,100),record==null?status:"No matching players. Nearby players are remembered automatically.",label);
     for(int i=0;i<visible.Length;i++){
-     if(i+1==row)Fill(new Rect(0,i*52,708,50),new Color(.3f,.24f,.12f));
+     if(i+1==row)MenuTheme.Fill(new Rect(0,i*52,708,50),MenuTheme.Selection);
      string mark=selected.Contains(visible[i].key)?"[✓] ":"[  ] ",hex=((ulong)visible[i].character).ToString("X").PadLeft(4,'0').Substring(Math.Max(0,((ulong)visible[i].character).ToString("X").Length-4));
      bool oldEnabled=GUI.enabled;GUI.enabled=oldEnabled&&!pending;
      if(GUI.Button(new Rect(3,i*52+3,702,44),mark+(visible[i].name??"Unnamed")+"  · "+hex,button)){row=i+1;Toggle(i);}
@@ -200,7 +199,7 @@ namespace EasyCraftAndBuildFromOwnChests {
    if(ToolButton(new Rect(404,228,348,48),"Paste copied list",1,SharingBatch.HasCopy))return;
    GUI.Label(new Rect(24,286,732,44),SharingBatch.HasCopy?"Copied: "+SharingBatch.CopiedCount+" players":"Copy a list, then paste it into another chest.",small);
    GUI.Label(new Rect(24,341,732,34),"Apply nearby",label);
-   if(row==2)Fill(new Rect(21,387,738,54),new Color(.3f,.24f,.12f));
+   if(row==2)MenuTheme.Fill(new Rect(21,387,738,54),MenuTheme.Selection);
    for(int i=0;i<SharingBatch.Radii.Length;i++){
     Rect radius=new Rect(27+i*146,393,140,42);
     bool oldEnabled=GUI.enabled;GUI.enabled=oldEnabled&&!pending&&!SharingBatch.Running;
@@ -223,7 +222,7 @@ namespace EasyCraftAndBuildFromOwnChests {
     MenuTheme.Panel(rect);GUI.BeginGroup(rect);
     try{
      GUI.Label(new Rect(24,12,732,42),"Chest sharing",title);
-     if(!toolsPage)Fill(new Rect(22,61,364,39),new Color(.55f,.4f,.16f));else Fill(new Rect(394,61,364,39),new Color(.55f,.4f,.16f));
+     if(!toolsPage)MenuTheme.Fill(new Rect(22,61,364,39),new Color(.55f,.4f,.16f));else MenuTheme.Fill(new Rect(394,61,364,39),new Color(.55f,.4f,.16f));
      if(GUI.Button(new Rect(24,63,360,35),"Players",button)&&toolsPage)SwitchPage();
      if(GUI.Button(new Rect(396,63,360,35),"Copy & apply",button)&&!toolsPage)SwitchPage();
      if(toolsPage)DrawTools();else DrawPlayers();
