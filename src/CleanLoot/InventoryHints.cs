@@ -262,18 +262,18 @@ internal static class InventoryHints
     // 300 with y values 50 and 80 give a box at (100, 50) sized 200 by 30.
     r.GetWorldCorners(corners);
     var camera = CameraFor(r);
-    var first = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
-    var min = first.x;
-    var max = first.x;
-    var bottom = first.y;
-    var top = first.y;
+    var point = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
+    var left = point.x;
+    var right = point.x;
+    var bottom = point.y;
+    var top = point.y;
     for (int i = 1; i < 4; i++)
     {
-      first = RectTransformUtility.WorldToScreenPoint(camera, corners[i]);
-      min = Mathf.Min(min, first.x); max = Mathf.Max(max, first.x);
-      bottom = Mathf.Min(bottom, first.y); top = Mathf.Max(top, first.y);
+      point = RectTransformUtility.WorldToScreenPoint(camera, corners[i]);
+      left = Mathf.Min(left, point.x); right = Mathf.Max(right, point.x);
+      bottom = Mathf.Min(bottom, point.y); top = Mathf.Max(top, point.y);
     }
-    return new ScreenBox(min, bottom, max - min, top - bottom);
+    return new ScreenBox(left, bottom, right - left, top - bottom);
   }
 
   static void Reserve(List<ScreenBox> panels, RectTransform panel)
@@ -288,12 +288,12 @@ internal static class InventoryHints
     if (!host.activeInHierarchy || !inputBranch || !inputBranch.activeInHierarchy) { Hide(); return; }
     var parent = rect.parent as RectTransform;
     if (!parent) return;
-    var scale3 = host.transform.lossyScale;
-    var parent3 = parent.lossyScale;
-    if (Mathf.Abs(parent3.x) < .0001f || Mathf.Abs(parent3.y) < .0001f) { Hide(); return; }
+    var hostScale = host.transform.lossyScale;
+    var parentScale = parent.lossyScale;
+    if (Mathf.Abs(parentScale.x) < .0001f || Mathf.Abs(parentScale.y) < .0001f) { Hide(); return; }
     // Matches the host's world scale under the new parent. For example, a host scale of 0.8 under
     // a parent of 0.5 gives a localScale of 1.6.
-    var scale = new Vector3(scale3.x / parent3.x, scale3.y / parent3.y, 1f);
+    var scale = new Vector3(hostScale.x / parentScale.x, hostScale.y / parentScale.y, 1f);
     if ((rect.localScale - scale).sqrMagnitude > 1e-6f) rect.localScale = scale;
 
     ScreenBox occlusion = default;
@@ -318,11 +318,11 @@ internal static class InventoryHints
     if (sx <= 0f || sy <= 0f) { Hide(); return; }
     if ((placedScale - new Vector2(sx, sy)).sqrMagnitude > 1e-6f) hasPlacement = false;
 
-    var safe0 = Screen.safeArea;
-    if (placedSafeArea != safe0) { hasPlacement = false; placedSafeArea = safe0; }
+    var safeArea = Screen.safeArea;
+    if (placedSafeArea != safeArea) { hasPlacement = false; placedSafeArea = safeArea; }
     // Keeps an 8 px margin inside the safe area on each side.
-    var safe = new ScreenBox(safe0.x + 8f, safe0.y + 8f,
-      safe0.width - 16f, safe0.height - 16f);
+    var safe = new ScreenBox(safeArea.x + 8f, safeArea.y + 8f,
+      safeArea.width - 16f, safeArea.height - 16f);
     var panels = new List<ScreenBox>();
     var inventory = InventoryGui.instance;
     if (inventory)
@@ -358,7 +358,7 @@ internal static class InventoryHints
     }
     width += 24 * (rows.Count - 1);
 
-    bool ok = false, stacked = false; float best = float.PositiveInfinity; ScreenBox placed = default;
+    bool ok = false, chosenOneLine = false; float best = float.PositiveInfinity; ScreenBox placed = default;
     float chosenWidth = 0f, chosenHeight = 0f, chosenFeedback = 0f;
     float gap = 6 * Mathf.Max(sx, sy);
     int chosenVariant = 0;
@@ -370,14 +370,14 @@ internal static class InventoryHints
       int variant = kept ? placedVariant : attempt;
       // Once an above variant has fit, the below variants are not tried.
       if (!kept && variant == 2 && ok) break;
-      bool vertical = variant % 2 == 0; bool above = variant < 2;
-      float tentativeWidth = vertical ? width : maxWidth;
+      bool oneLine = variant % 2 == 0; bool above = variant < 2;
+      float tentativeWidth = oneLine ? width : maxWidth;
       // Visible status widens above placements to at least 360 units, and the feedback height is
       // added to them.
       tentativeWidth = Mathf.Max(tentativeWidth, above && displayStatus.Length > 0 ? 360 : 0);
       float feedbackHeight = above && displayStatus.Length > 0
-        ? MeasureFeedback(tentativeWidth, vertical ? 0 : 1) : 0f;
-      float tentativeHeight = (vertical ? height : totalHeight) + feedbackHeight;
+        ? MeasureFeedback(tentativeWidth, oneLine ? 0 : 1) : 0f;
+      float tentativeHeight = (oneLine ? height : totalHeight) + feedbackHeight;
       ScreenBox box;
       float range;
       if (kept)
@@ -390,9 +390,9 @@ internal static class InventoryHints
         tentativeWidth * sx, tentativeHeight * sy, gap, out box, out range)) continue;
       // Columns get a 12 px penalty, so the one-line arrangement wins when the ranges are equal; a
       // kept placement scores 0 and ends the search.
-      if (!vertical) range += 12f * sy;
+      if (!oneLine) range += 12f * sy;
       if (range >= best) continue;
-      ok = true; stacked = vertical; best = range; placed = box;
+      ok = true; chosenOneLine = oneLine; best = range; placed = box;
       chosenWidth = tentativeWidth; chosenHeight = tentativeHeight; chosenFeedback = feedbackHeight;
       chosenVariant = variant;
       if (kept) break;
@@ -414,11 +414,11 @@ internal static class InventoryHints
     if (chosenFeedback > 0f) Bounds(feedback.rectTransform, 0, 0, chosenWidth, chosenFeedback);
     // In one-line mode the rows are right-aligned when status widened the block. For example, a
     // width of 360 against rows of 358 starts at x = 2. Rows always sit below the feedback.
-    float x = stacked ? chosenWidth - width : 0f, y = chosenFeedback;
+    float x = chosenOneLine ? chosenWidth - width : 0f, y = chosenFeedback;
     foreach (var row in rows)
     {
-      row.Layout(stacked ? row.Width : chosenWidth, y, x);
-      if (stacked) x += row.Width + 24;
+      row.Layout(chosenOneLine ? row.Width : chosenWidth, y, x);
+      if (chosenOneLine) x += row.Width + 24;
       else y += row.Height;
     }
   }
@@ -509,10 +509,10 @@ internal static class InventoryHints
       label.text = action; key.text = shortcut; button.interactable = enabled;
       // Gamepad glyphs are shown without the key-cap background.
       cap.enabled = !pad;
-      var sk = key.GetPreferredValues(shortcut, float.PositiveInfinity, float.PositiveInfinity);
-      var sl = label.GetPreferredValues(action, float.PositiveInfinity, float.PositiveInfinity);
-      keyWidth = Mathf.Ceil(sk.x) + 16; Height = Mathf.Ceil(Mathf.Max(sl.y, sk.y)) + 6;
-      Width = Mathf.Ceil(sl.x) + keyWidth + 12;
+      var keySize = key.GetPreferredValues(shortcut, float.PositiveInfinity, float.PositiveInfinity);
+      var labelSize = label.GetPreferredValues(action, float.PositiveInfinity, float.PositiveInfinity);
+      keyWidth = Mathf.Ceil(keySize.x) + 16; Height = Mathf.Ceil(Mathf.Max(labelSize.y, keySize.y)) + 6;
+      Width = Mathf.Ceil(labelSize.x) + keyWidth + 12;
       if (!enabled)
       {
         // Unavailable actions are drawn at half the source alpha.

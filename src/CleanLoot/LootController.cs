@@ -98,17 +98,17 @@ public sealed class LootController : MonoBehaviour
         return null;
     }
 
-    internal void Initialize(ConfigFile Config, ManualLogSource logger)
+    internal void Initialize(ConfigFile config, ManualLogSource logger)
     {
         Instance = this;
         Logger = logger;
         harmony = new Harmony(Id);
-        sortKey = Config.Bind("Sorting", "SortBy", SortKey.Type,
+        sortKey = config.Bind("Sorting", "SortBy", SortKey.Type,
             "Keep identical items together; order item groups by name, total amount, quality or game item type.");
-        descending = Config.Bind("Sorting", "Descending", false, "Reverse the selected item order.");
-        groupOrder = Config.Bind("Sorting", "GroupOrder", GroupOrder.MaterialsFirst,
+        descending = config.Bind("Sorting", "Descending", false, "Reverse the selected item order.");
+        groupOrder = config.Bind("Sorting", "GroupOrder", GroupOrder.MaterialsFirst,
             "Put materials or gear categories first.");
-        var imported = Config.Bind("Migration", "CleanLootPreferencesImported", false,
+        var imported = config.Bind("Migration", "CleanLootPreferencesImported", false,
             "Whether existing standalone CleanLoot sorting preferences were imported.");
         if (!imported.Value)
         {

@@ -296,8 +296,8 @@ namespace CleanLoot
             }
             for (int i = 0; i < settings.Count; i++) settings[i].interactable = canStart && !busy;
             ZNetView view = ChestAccess.View(Native.OpenChest);
-            bool owner2 = own && view && view.IsOwner() && !CraftBridge.TransactionActive;
-            settings[3].interactable &= owner2; settings[4].interactable &= owner2; settings[5].interactable &= owner2;
+            bool canEdit = own && view && view.IsOwner() && !CraftBridge.TransactionActive;
+            settings[3].interactable &= canEdit; settings[4].interactable &= canEdit; settings[5].interactable &= canEdit;
             if (lastStatus != LootController.Status) { lastStatus = LootController.Status; statusUntil = Time.unscaledTime + 7f; }
             bool show = busy || Time.unscaledTime < statusUntil;
             statusBox.SetActive(false);

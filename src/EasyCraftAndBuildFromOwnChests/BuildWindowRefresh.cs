@@ -23,8 +23,8 @@ namespace EasyCraftAndBuildFromOwnChests
    // Returns early when the revision is unchanged, or when the 0.1 s throttle window is still
    // open.
    if(revision==Plugin.Cache.Revision||Time.unscaledTime<nextRefresh)return;
-   if(Buttons.GetValue(__instance) is IEnumerable S)foreach(BuildUiPieceButton B in S)if(B&&B.Piece)B.UpdateRequirements();
-   if(Special.GetValue(__instance) is BuildUiPieceButton P&&P&&P.Piece)P.UpdateRequirements();
+   if(Buttons.GetValue(__instance) is IEnumerable buttons)foreach(BuildUiPieceButton button in buttons)if(button&&button.Piece)button.UpdateRequirements();
+   if(Special.GetValue(__instance) is BuildUiPieceButton special&&special&&special.Piece)special.UpdateRequirements();
    revision=Plugin.Cache.Revision;nextRefresh=Time.unscaledTime+0.1f;
   }
  }

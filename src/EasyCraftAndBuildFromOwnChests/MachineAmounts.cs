@@ -41,8 +41,8 @@ namespace EasyCraftAndBuildFromOwnChests
    if(maximum<=0||available<=0||level>=maximum||float.IsNaN(level)||float.IsInfinity(level))return 0;
    // Free space is capacity minus the rounded-up level minus pending items. Example: maximum 40,
    // level 12.3 and pending 5 give 40-13-5=22, which is then capped by requested and available.
-   int used=Math.Max(0,maximum-(int)Math.Ceiling(Math.Max(0,level))-Math.Max(0,pending));
-   return Math.Max(0,Math.Min(Math.Min(requested,used),available));
+   int free=Math.Max(0,maximum-(int)Math.Ceiling(Math.Max(0,level))-Math.Max(0,pending));
+   return Math.Max(0,Math.Min(Math.Min(requested,free),available));
   }
   internal int Observe(float current,float now)
   {

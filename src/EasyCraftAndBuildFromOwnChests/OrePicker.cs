@@ -220,21 +220,21 @@ namespace EasyCraftAndBuildFromOwnChests
             ReleaseCursor();
             if(Time.unscaledTime>=nextRefresh)RefreshChoices();
             if(Time.unscaledTime<readyAt)return;
-            bool close,gamepad;
+            bool close,add;
             int selection,side;
             PickerInput.Reading=true;
             try{
                 close=ZInput.GetKeyDown(KeyCode.Escape,false)||ZInput.GetButtonDown("JoyButtonB");
                 selection=(ZInput.GetKeyDown(KeyCode.DownArrow,false)||ZInput.GetButtonDown("JoyDPadDown"))?1:((ZInput.GetKeyDown(KeyCode.UpArrow,false)||ZInput.GetButtonDown("JoyDPadUp"))?-1:0);
                 side=(ZInput.GetKeyDown(KeyCode.RightArrow,false)||ZInput.GetButtonDown("JoyDPadRight"))?1:((ZInput.GetKeyDown(KeyCode.LeftArrow,false)||ZInput.GetButtonDown("JoyDPadLeft"))?-1:0);
-                gamepad=ZInput.GetKeyDown(KeyCode.Return,false)||ZInput.GetButtonDown("JoyButtonA");
+                add=ZInput.GetKeyDown(KeyCode.Return,false)||ZInput.GetButtonDown("JoyButtonA");
             }finally{PickerInput.Reading=false;}
             if(close){Close();return;}
             TickBatch();
             if(selection!=0&&choices.Count>0)
             { selected=(selected+selection+choices.Count)%choices.Count; if(selected*RowHeight<scroll.y)scroll.y=selected*RowHeight; if((selected+1)*RowHeight>scroll.y+330)scroll.y=(selected-4)*RowHeight; }
             if(side!=0)quantityIndex=(quantityIndex+side+quantities.Length)%quantities.Length;
-            if(gamepad)Send(quantities[quantityIndex]);
+            if(add)Send(quantities[quantityIndex]);
         }
         static void Send(int requested)
         {

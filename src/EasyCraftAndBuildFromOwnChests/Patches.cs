@@ -10,12 +10,12 @@ static class Patches {
   static void Hook(Harmony h,MethodBase method,Type callbacks,string pre=null,string post=null,
                    string trans=null,string final=null){
     if(method==null) throw new MissingMethodException("Required patch target missing");
-    Func<string,HarmonyMethod> M=n=>n==null?null:new HarmonyMethod(AccessTools.Method(callbacks,n));
+    Func<string,HarmonyMethod> callback=n=>n==null?null:new HarmonyMethod(AccessTools.Method(callbacks,n));
     var p=h.CreateProcessor(method);
-    if(pre!=null)p.AddPrefix(M(pre));
-    if(post!=null)p.AddPostfix(M(post));
-    if(trans!=null)p.AddTranspiler(M(trans));
-    if(final!=null)p.AddFinalizer(M(final));
+    if(pre!=null)p.AddPrefix(callback(pre));
+    if(post!=null)p.AddPostfix(callback(post));
+    if(trans!=null)p.AddTranspiler(callback(trans));
+    if(final!=null)p.AddFinalizer(callback(final));
     p.Patch();
     var patches=Harmony.GetPatchInfo(method);
     if(patches==null) throw new InvalidOperationException("No Harmony registration for "+method);

@@ -88,16 +88,16 @@ namespace EasyCraftAndBuildFromOwnChests
   internal void Add(Container c)
   {
    // Chests that lack an inventory, a network view or a piece are never tracked.
-   if(!c||ByContainer.ContainsKey(c))return;var C=new Chest(c);if(C.Inventory==null||!C.View||!C.Piece)return;
-   Chests.Add(C);ByContainer[c]=C;ByInventory[C.Inventory]=C;Dirty(C);
+   if(!c||ByContainer.ContainsKey(c))return;var chest=new Chest(c);if(chest.Inventory==null||!chest.View||!chest.Piece)return;
+   Chests.Add(chest);ByContainer[c]=chest;ByInventory[chest.Inventory]=chest;Dirty(chest);
   }
   /// <summary>
   /// The List check keeps a chest from being queued twice, however often Dirty is called.
   /// </summary>
   internal void Dirty(Chest c){c.Dirty=true;if(c.RefreshNode.List==null)dirty.AddLast(c.RefreshNode);}
   private void Unqueue(Chest c){if(c.RefreshNode.List==dirty)dirty.Remove(c.RefreshNode);}
-  internal void Changed(Inventory inventory){Chest C;if(ByInventory.TryGetValue(inventory,out C))Dirty(C);}
-  internal void Loaded(Container container){Chest C;if(ByContainer.TryGetValue(container,out C)){forceSummaries.Add(C);Dirty(C);}}
+  internal void Changed(Inventory inventory){Chest chest;if(ByInventory.TryGetValue(inventory,out chest))Dirty(chest);}
+  internal void Loaded(Container container){Chest chest;if(ByContainer.TryGetValue(container,out chest)){forceSummaries.Add(chest);Dirty(chest);}}
   private void Subtract(Chest c)
   {
    // A chest that is not Ready has nothing in the totals, so subtracting it again would remove its
@@ -105,7 +105,7 @@ namespace EasyCraftAndBuildFromOwnChests
    if(!c.Ready)return;
    // A bucket with no sources left is dropped, so totals holds only keys that some Ready chest
    // supplies.
-   foreach(var kv in c.Counts){Bucket B;if(totals.TryGetValue(kv.Key,out B)){B.Count-=kv.Value;B.Sources.Remove(c);if(B.Sources.Count==0)totals.Remove(kv.Key);}}
+   foreach(var kv in c.Counts){Bucket bucket;if(totals.TryGetValue(kv.Key,out bucket)){bucket.Count-=kv.Value;bucket.Sources.Remove(c);if(bucket.Sources.Count==0)totals.Remove(kv.Key);}}
    c.Ready=false;PanelDirty=true;
   }
   internal void Clear()
@@ -132,7 +132,7 @@ namespace EasyCraftAndBuildFromOwnChests
     Subtract(c);Unqueue(c);forceSummaries.Remove(c);ByContainer.Remove(c.Container);ByInventory.Remove(c.Inventory);Plugin.ForgetRequest(c.Container);Chests.RemoveAt(pruneCursor);
    }
   }
-  internal void InvalidateAll(){Clear();foreach(var C in Chests)Dirty(C);}
+  internal void InvalidateAll(){Clear();foreach(var chest in Chests)Dirty(chest);}
   internal bool Usable(Chest c,bool reserved=false){return AccessFailure(c,reserved)==null;}
   /// <summary>
   /// Returns the first failed condition as a short reason, or null when the chest may be used. With
@@ -263,7 +263,7 @@ namespace EasyCraftAndBuildFromOwnChests
    foreach(var kv in c.Counts)
    {
     // checked makes an overflowing total throw instead of wrapping.
-    Bucket B;if(!totals.TryGetValue(kv.Key,out B)){B=new Bucket();totals.Add(kv.Key,B);}B.Count=checked(B.Count+kv.Value);B.Sources.Add(c);
+    Bucket bucket;if(!totals.TryGetValue(kv.Key,out bucket)){bucket=new Bucket();totals.Add(kv.Key,bucket);}bucket.Count=checked(bucket.Count+kv.Value);bucket.Sources.Add(c);
    }
    c.Ready=true;PanelDirty=true;
   }
@@ -288,15 +288,15 @@ namespace EasyCraftAndBuildFromOwnChests
   {
    // Only world-level keys are searched. The returned item comes from whichever source chest the
    // set yields first.
-   var key=new ResourceKey(name,quality,true);Bucket B;
-   if(totals.TryGetValue(key,out B))foreach(var c in B.Sources){ItemDrop.ItemData item;if(c.First.TryGetValue(key,out item))return item;}
+   var key=new ResourceKey(name,quality,true);Bucket bucket;
+   if(totals.TryGetValue(key,out bucket))foreach(var c in bucket.Sources){ItemDrop.ItemData item;if(c.First.TryGetValue(key,out item))return item;}
    return null;
   }
   internal bool AnyCheated(Piece.Requirement[] resources,int quality,bool worldLevel)
   {
    // Returns true when any chest supplying a required resource under that key holds a cheated
    // stack of it.
-   foreach(var r in resources)if(r.m_resItem){var key=new ResourceKey(r.m_resItem.m_itemData.m_shared.m_name,quality,worldLevel);Bucket B;if(totals.TryGetValue(key,out B))foreach(var c in B.Sources)if(c.Cheated.Contains(key))return true;}
+   foreach(var r in resources)if(r.m_resItem){var key=new ResourceKey(r.m_resItem.m_itemData.m_shared.m_name,quality,worldLevel);Bucket bucket;if(totals.TryGetValue(key,out bucket))foreach(var c in bucket.Sources)if(c.Cheated.Contains(key))return true;}
    return false;
   }
   private sealed class Bucket{internal int Count;internal readonly HashSet<Chest> Sources=new HashSet<Chest>();}
