@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EasyCraftAndBuildFromOwnChests.Tests;
 
-// Building with the hammer paid from the bag and own chests (issue 6), and the rules it rests on.
+// Building with the hammer paid from the bag and own chests, and the rules it rests on.
 public class BuildTests
 {
     const string Start = "item Wood\nitem Stone\nplayer 101 Astrid at 0 0 0\n";

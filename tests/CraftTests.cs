@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EasyCraftAndBuildFromOwnChests.Tests;
 
-// Crafting at a station with materials from the bag and own chests (issue 5), and the rules it rests on.
+// Crafting at a station with materials from the bag and own chests, and the rules it rests on.
 public class CraftTests
 {
     const string Items = "item Wood\nitem Stone\nitem Club type OneHandedWeapon\nplayer 101 Astrid at 0 0 0\nplayer 202 Bjorn at 4 0 0\n" +

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EasyCraftAndBuildFromOwnChests.Tests;
 
-// What a chest's hover text tells (issue 8), and the builder-name rules it rests on.
+// What a chest's hover text tells, and the builder-name rules it rests on.
 public class HoverTests
 {
     const string Players = "item CopperOre\nitem Eitr\nplayer 101 Astrid at 0 0 0\nplayer 202 Bjorn at 4 0 0\n";

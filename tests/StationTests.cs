@@ -4,7 +4,7 @@ using Xunit;
 
 namespace EasyCraftAndBuildFromOwnChests.Tests;
 
-// Filling processing stations from own chests through the machine menu (issue 7), and the rule it rests on
+// Filling processing stations from own chests through the machine menu, and the rule it rests on
 // that MachineRulesTests does not cover: a debit that fails sends nothing to the station.
 public class StationTests
 {

@@ -353,8 +353,7 @@ public sealed class LootController : MonoBehaviour
         }
         else
         {
-            var instance = Instance;
-            instance.Begin([chest], false);
+            Instance.Begin([chest], false);
         }
     }
 

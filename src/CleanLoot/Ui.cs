@@ -198,7 +198,7 @@ namespace CleanLoot
                 settings.Add(button);
             }
             Button ok = Button(optionsRow.transform, template, 0, 1, ApplyOptions);
-            foreach (Button b in new[] { ok }) { RectTransform rect = (RectTransform)b.transform; rect.offsetMin = new Vector2(16f, -450f); rect.offsetMax = new Vector2(-16f, -394f); settings.Add(b); }
+            RectTransform okRect = (RectTransform)ok.transform; okRect.offsetMin = new Vector2(16f, -450f); okRect.offsetMax = new Vector2(-16f, -394f); settings.Add(ok);
             optionsRow.SetActive(false); EnsureConfirmation(gui, template, canvas);
             lastStatus = LootController.Status; nextRefresh = 0f;
         }
@@ -513,7 +513,7 @@ namespace CleanLoot
             {
                 if (!tile.m_button) continue;
                 ItemDrop.ItemData item = grid.GetInventory().GetItemAt(tile.Position.x, tile.Position.y);
-                int removing; bool marked = item != null && LootController.Marks.TryGetValue(item, out removing);
+                bool marked = item != null && LootController.Marks.ContainsKey(item);
                 TMP_Text tag; if (!tags.TryGetValue(tile, out tag) || !tag)
                 {
                     if (!marked) continue;
