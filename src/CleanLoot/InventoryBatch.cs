@@ -6,14 +6,14 @@ namespace CleanLoot
 {
     internal sealed class InventoryBatch
     {
-        readonly System.Collections.Generic.List<Snapshot> snapshots;
-        readonly System.Collections.Generic.Dictionary<string, long> before;
+        readonly List<Snapshot> snapshots;
+        readonly Dictionary<string, long> before;
 
         internal InventoryBatch(IEnumerable<Inventory> inventories)
         {
             var distinct = inventories.Distinct().ToArray();
             foreach (var inventory in distinct) InventoryRules.Validate(inventory);
-            var seen = new System.Collections.Generic.HashSet<ItemDrop.ItemData>();
+            var seen = new HashSet<ItemDrop.ItemData>();
             foreach (var inventory in distinct)
                 foreach (var item in inventory.GetAllItems())
                     if (!seen.Add(item))

@@ -44,7 +44,7 @@ namespace EasyCraftAndBuildFromOwnChests
                 else
                 {
                     int already = 0; foreach (var d in Debits) if (ReferenceEquals(d.Item, item)) already += d.Amount;
-                    int take = System.Math.Min(needed, item.m_stack - already); if (take <= 0) continue;
+                    int take = Math.Min(needed, item.m_stack - already); if (take <= 0) continue;
                     Debits.Add(new Debit { Inventory = inventory, Item = item, Amount = take, Cost = key });
                     if (chest != null && !Sources.Contains(chest)) Sources.Add(chest);
                     needed -= take;
@@ -64,7 +64,7 @@ namespace EasyCraftAndBuildFromOwnChests
                 else if (!planned.Cost.Equals(key)) continue;
                 else
                 {
-                    int take = System.Math.Min(need, planned.Amount - planned.Taken); if (take == 0) continue;
+                    int take = Math.Min(need, planned.Amount - planned.Taken); if (take == 0) continue;
                     if (!planned.Inventory.GetAllItems().Contains(planned.Item) || planned.Item.m_stack < take) throw new InvalidOperationException("Planned item stack changed");
                     int before = planned.Item.m_stack; Mutated = true;
                     if (!planned.Inventory.RemoveItem(planned.Item, take) || planned.Item.m_stack != before - take && planned.Inventory.GetAllItems().Contains(planned.Item)) throw new InvalidOperationException("Native item removal did not apply the planned quantity");

@@ -257,7 +257,7 @@ namespace EasyCraftAndBuildFromOwnChests
                 int count=MachineBatch.Limit(requested,endpoint.Maximum,endpoint.Level,queue.Pending,available);
                 if(count<=0){status="That material is no longer available.";RefreshChoices();return;}
                 batchName=material;batch=new MachineBatch{Remaining=count};chestDeadline=Time.unscaledTime+8;status="Adding resources…";TickBatch();RefreshChoices();
-            }catch(System.Exception exception){status="Could not add material. Check the log.";Plugin.Warn(status,exception);}
+            }catch(Exception exception){status="Could not add material. Check the log.";Plugin.Warn(status,exception);}
             finally{sending=false;Processors.PickerBatch=false;}
         }
         static void TickBatch()
@@ -286,7 +286,7 @@ namespace EasyCraftAndBuildFromOwnChests
                     queue.Reserve(Time.unscaledTime);
                     sending=true;Processors.PickerBatch=true;bool acceptedByEndpoint;
                     try{try{acceptedByEndpoint=endpoint.Insert(player,item);}
-                    catch(System.Exception exception){if(ProcessorDebitException.WasNotDispatched(exception))queue.Cancel();throw;}}
+                    catch(Exception exception){if(ProcessorDebitException.WasNotDispatched(exception))queue.Cancel();throw;}}
                     finally{sending=false;Processors.PickerBatch=false;}
                     Plugin.Cache.Flush(int.MaxValue,false);
                     int consumed=inventoryBefore-Processors.Count(inventory,batchName,-1,true);
@@ -295,7 +295,7 @@ namespace EasyCraftAndBuildFromOwnChests
 
                     batch.Dispatched(baseline,Time.unscaledTime);
                 }
-            }catch(System.Exception exception){batch=null;status="Loading stopped. Check the log and station contents.";Plugin.Warn(status,exception);}
+            }catch(Exception exception){batch=null;status="Loading stopped. Check the log and station contents.";Plugin.Warn(status,exception);}
             finally{sending=false;Processors.PickerBatch=false;nextRefresh=0f;}
         }
         static string AmountLabel(int amount){return amount==int.MaxValue?"Max":"+"+amount;}

@@ -27,7 +27,7 @@ namespace EasyCraftAndBuildFromOwnChests {
                 foreach (string key in chest.members ?? new string[0])
                     if (key!=null && !people.ContainsKey(key) && long.TryParse(key,out long id) && id!=0 && Key(id)==key)
                         people[key] = new SharePerson { key=key, character=id, name=Fallback(key) };
-            return people.Values.OrderBy(p => p.name, System.StringComparer.OrdinalIgnoreCase).ToArray();
+            return people.Values.OrderBy(p => p.name, StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
         internal static SharePerson[] Snapshot(IEnumerable<SharePerson> known, ShareChest chest) {
