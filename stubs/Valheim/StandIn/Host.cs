@@ -113,8 +113,8 @@ namespace StandIn
             return output.Capture.ToString();
         }
 
-        static int N(string s) => int.Parse(s, CultureInfo.InvariantCulture);
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static int ParseInt(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+        static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
         static Player Me => Player.m_localPlayer ? Player.m_localPlayer : throw new InvalidOperationException("no local player");
 
         GameObject Thing(string name)
@@ -139,8 +139,8 @@ namespace StandIn
             var gui = InventoryGui.instance;
             switch (c[0].ToLowerInvariant())
             {
-                case "frames": Frames(N(c[1])); break;
-                case "wait": Frames((int)Math.Ceiling(F(c[1]) / StandInLoop.FrameSeconds)); break;
+                case "frames": Frames(ParseInt(c[1])); break;
+                case "wait": Frames((int)Math.Ceiling(ParseFloat(c[1]) / StandInLoop.FrameSeconds)); break;
                 case "key":
                     StandInLoop.Press(c.Skip(1).Select(KeyOf).ToArray());
                     Frames(1 + Settle);
@@ -149,7 +149,7 @@ namespace StandIn
                     StandInLoop.PressPad(c.Skip(1).ToArray());
                     Frames(1 + Settle);
                     break;
-                case "move": Me.transform.position = new Vector3(F(c[1]), F(c[2]), F(c[3])); Frames(1); break;
+                case "move": Me.transform.position = new Vector3(ParseFloat(c[1]), ParseFloat(c[2]), ParseFloat(c[3])); Frames(1); break;
                 case "as":
                 {
                     var p = Player.GetPlayer(long.Parse(c[1], CultureInfo.InvariantCulture)) ?? throw new InvalidOperationException("no player " + c[1]);
@@ -187,7 +187,7 @@ namespace StandIn
                     if (!InventoryGui.IsVisible() || !Me.GetCurrentCraftingStation()) throw new InvalidOperationException("stand at a station first (at STATION)");
                     int index = gui.m_availableRecipes.FindIndex(r => string.Equals(r.m_item.gameObject.name, c[1], StringComparison.OrdinalIgnoreCase));
                     if (index < 0) throw new InvalidOperationException("no recipe for " + c[1] + " here");
-                    int amount = c.Length > 2 ? N(c[2]) : 1;
+                    int amount = c.Length > 2 ? ParseInt(c[2]) : 1;
                     gui.m_multiCrafting = amount > 1;
                     gui.m_multiCraftAmount = amount;
                     gui.SetRecipe(index, true);
@@ -222,7 +222,7 @@ namespace StandIn
                     if (index < 0) throw new InvalidOperationException("no piece " + c[1]);
                     world.Hammer.m_selected = index;
                     var before = Me.m_lastPlaced;
-                    Me.m_placePos = new Vector3(F(c[2]), F(c[3]), F(c[4]));
+                    Me.m_placePos = new Vector3(ParseFloat(c[2]), ParseFloat(c[3]), ParseFloat(c[4]));
                     Me.m_placeRequested = true;
                     Frames(1);
                     for (int i = 0; i < 30 && Me.m_placeRequested; i++) Frames(1);

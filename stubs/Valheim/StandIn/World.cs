@@ -36,8 +36,8 @@ namespace StandIn
             return world;
         }
 
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-        static int I(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+        static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static int ParseInt(string s) => int.Parse(s, CultureInfo.InvariantCulture);
         static string Opt(string[] t, string key) { int i = Array.IndexOf(t, key); return i >= 0 && i + 1 < t.Length ? t[i + 1] : null; }
         static List<string> After(string[] t, string key)
         {
@@ -50,13 +50,13 @@ namespace StandIn
         {
             int i = Array.IndexOf(t, "at");
             if (i < 0 || i + 3 >= t.Length) throw new FormatException("expected 'at X Y Z'");
-            return new Vector3(F(t[i + 1]), F(t[i + 2]), F(t[i + 3]));
+            return new Vector3(ParseFloat(t[i + 1]), ParseFloat(t[i + 2]), ParseFloat(t[i + 3]));
         }
         static (int, int) Size(string s, int w, int h)
         {
             if (s == null || !s.Contains('x')) return (w, h);
             var p = s.Split('x');
-            return (I(p[0]), I(p[1]));
+            return (ParseInt(p[0]), ParseInt(p[1]));
         }
 
         public ItemDrop Item(string name)
@@ -79,7 +79,7 @@ namespace StandIn
             foreach (var part in (list ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
                 var t = part.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                yield return (Item(t[0]), t.Length > 1 ? I(t[1]) : 1);
+                yield return (Item(t[0]), t.Length > 1 ? ParseInt(t[1]) : 1);
             }
         }
 
@@ -130,8 +130,8 @@ namespace StandIn
                     var gear = type != null && shared.m_itemType != ItemDrop.ItemData.ItemType.Material && shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable &&
                         shared.m_itemType != ItemDrop.ItemData.ItemType.Ammo && shared.m_itemType != ItemDrop.ItemData.ItemType.AmmoNonEquipable &&
                         shared.m_itemType != ItemDrop.ItemData.ItemType.Fish && shared.m_itemType != ItemDrop.ItemData.ItemType.Trophy;
-                    shared.m_maxStackSize = Opt(t, "stack") is string s ? I(s) : gear ? 1 : 50;
-                    if (Opt(t, "value") is string v) shared.m_value = I(v);
+                    shared.m_maxStackSize = Opt(t, "stack") is string s ? ParseInt(s) : gear ? 1 : 50;
+                    if (Opt(t, "value") is string v) shared.m_value = ParseInt(v);
                     shared.m_questItem = t.Contains("quest");
                     break;
                 }
@@ -145,7 +145,7 @@ namespace StandIn
                     p.m_playerName = p.m_name = t[2];
                     view.GetZDO().Set(ZDOVars.s_playerID, p.m_playerID);
                     if (!Player.m_localPlayer) Player.m_localPlayer = p;
-                    if (Opt(t, "level") is string level) Game.m_worldLevel = I(level);
+                    if (Opt(t, "level") is string level) Game.m_worldLevel = ParseInt(level);
                     ZNet.instance.m_world.m_playerHistory.Add(new PlayerHistoryEntry { m_playerID = p.m_playerID, m_displayName = p.m_playerName });
                     Things[t[2]] = go;
                     break;
@@ -173,7 +173,7 @@ namespace StandIn
                     if (index >= 0) view.GetZDO().Set(ZDOVars.s_creatorIndex, index);
                     Fill(c.GetInventory(), Amounts(list));
                     if (Opt(t, "peer") is string peer) view.GetZDO().SetOwner(long.Parse(peer, CultureInfo.InvariantCulture));
-                    if (Opt(t, "lag") is string lag) ZNet.instance.m_peerLag[view.GetZDO().GetOwner()] = F(lag);
+                    if (Opt(t, "lag") is string lag) ZNet.instance.m_peerLag[view.GetZDO().GetOwner()] = ParseFloat(lag);
                     if (t.Contains("inuse")) view.GetZDO().Set(ZDOVars.s_inUse, 1);
                     if (t.Contains("ward"))
                     {
@@ -197,7 +197,7 @@ namespace StandIn
                     var r = ScriptableObject.CreateInstance<Recipe>();
                     r.name = "Recipe_" + t[1];
                     r.m_item = Item(t[1]);
-                    r.m_amount = Opt(t, "x") is string x ? I(x) : 1;
+                    r.m_amount = Opt(t, "x") is string x ? ParseInt(x) : 1;
                     r.m_craftingStation = Station(Opt(t, "at"));
                     r.m_requireOnlyOneIngredient = t.Contains("oneof");
                     r.m_resources = Requirements(list);
@@ -227,8 +227,8 @@ namespace StandIn
                     var s = Machine<Smelter>(t);
                     foreach (var pair in After(t, "ore")) { var p = pair.Split('>'); s.m_conversion.Add(new Smelter.ItemConversion { m_from = Item(p[0]), m_to = Item(p[1]) }); }
                     if (Opt(t, "fuel") is string fuel) s.m_fuelItem = Item(fuel);
-                    if (Opt(t, "maxore") is string maxOre) s.m_maxOre = I(maxOre);
-                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = I(maxFuel);
+                    if (Opt(t, "maxore") is string maxOre) s.m_maxOre = ParseInt(maxOre);
+                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = ParseInt(maxFuel);
                     s.m_addOreSwitch = Switch(s, "Add ore");
                     if (s.m_fuelItem) s.m_addWoodSwitch = Switch(s, "Add fuel");
                     break;
@@ -238,8 +238,8 @@ namespace StandIn
                     var s = Machine<CookingStation>(t);
                     foreach (var pair in After(t, "cook")) { var p = pair.Split('>'); s.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item(p[0]), m_to = Item(p[1]) }); }
                     if (Opt(t, "fuel") is string fuel) s.m_fuelItem = Item(fuel);
-                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = I(maxFuel);
-                    int slots = Opt(t, "slots") is string n ? I(n) : 2;
+                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = ParseInt(maxFuel);
+                    int slots = Opt(t, "slots") is string n ? ParseInt(n) : 2;
                     s.m_slots = Enumerable.Range(0, slots).Select(i => { var g = new GameObject("slot" + i); g.transform.SetParent(s.transform, false); return g.transform; }).ToArray();
                     s.m_addFoodSwitch = Switch(s, "Add food");
                     if (s.m_fuelItem) s.m_addFuelSwitch = Switch(s, "Add fuel");
@@ -255,14 +255,14 @@ namespace StandIn
                 {
                     var s = Machine<Fireplace>(t);
                     s.m_fuelItem = Item(Opt(t, "fuel") ?? throw new FormatException("expected 'fuel PREFAB'"));
-                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = F(maxFuel);
+                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = ParseFloat(maxFuel);
                     break;
                 }
                 case "shield":
                 {
                     var s = Machine<ShieldGenerator>(t);
                     foreach (var fuel in After(t, "fuel")) s.m_fuelItems.Add(Item(fuel));
-                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = I(maxFuel);
+                    if (Opt(t, "maxfuel") is string maxFuel) s.m_maxFuel = ParseInt(maxFuel);
                     s.m_addFuelSwitch = Switch(s, "Add fuel");
                     break;
                 }
@@ -270,7 +270,7 @@ namespace StandIn
                 {
                     var s = Machine<Turret>(t);
                     foreach (var ammo in After(t, "ammo")) s.m_allowedAmmo.Add(new Turret.AmmoType { m_ammo = Item(ammo) });
-                    if (Opt(t, "maxammo") is string maxAmmo) s.m_maxAmmo = I(maxAmmo);
+                    if (Opt(t, "maxammo") is string maxAmmo) s.m_maxAmmo = ParseInt(maxAmmo);
                     break;
                 }
                 default: throw new FormatException("unknown line kind '" + t[0] + "'");
