@@ -273,8 +273,8 @@ public sealed class Plugin : BaseUnityPlugin {
             var item = SelectedItemGetter == null ? null : SelectedItemGetter.Invoke(selected, null) as ItemDrop.ItemData;
             int q = item == null ? 1 : item.m_quality + 1;
             if (recipe.m_requireOnlyOneIngredient) {
-                var pieces = player.GetFirstRequiredItem(player.GetInventory(), recipe, q, out int amount, out int _);
-                if (pieces != null) ResourceDemand.Start(new ResourceKey(pieces.m_shared.m_name, pieces.m_quality, true), amount);
+                var required = player.GetFirstRequiredItem(player.GetInventory(), recipe, q, out int amount, out int _);
+                if (required != null) ResourceDemand.Start(new ResourceKey(required.m_shared.m_name, required.m_quality, true), amount);
             } else foreach (var r in recipe.m_resources)
                 if (r.m_resItem && r.m_upgraderResource == player.GetCurrentCraftingStation().m_upgrader)
                     ResourceDemand.Start(new ResourceKey(r.m_resItem.m_itemData.m_shared.m_name, -1, true), r.GetAmount(q));
@@ -292,8 +292,8 @@ public sealed class Plugin : BaseUnityPlugin {
         int amount = (bool)MultiField.GetValue(gui) ? Math.Max(1, (int)AmountField.GetValue(gui)) : 1;
         bool ready = true;
         if (recipe.m_requireOnlyOneIngredient) {
-            var pieces = p.GetFirstRequiredItem(p.GetInventory(), recipe, quality, out int quantity, out int _, amount);
-            if (pieces != null) ready = ResourceDemand.Prepare(new ResourceKey(pieces.m_shared.m_name, pieces.m_quality, true), quantity);
+            var required = p.GetFirstRequiredItem(p.GetInventory(), recipe, quality, out int quantity, out int _, amount);
+            if (required != null) ready = ResourceDemand.Prepare(new ResourceKey(required.m_shared.m_name, required.m_quality, true), quantity);
         } else foreach (var r in recipe.m_resources)
             if (r.m_resItem && r.m_upgraderResource == p.GetCurrentCraftingStation().m_upgrader)
                 ready &= ResourceDemand.Prepare(new ResourceKey(r.m_resItem.m_itemData.m_shared.m_name, -1, true), checked(r.GetAmount(quality) * amount));

@@ -124,11 +124,11 @@ namespace EasyCraftAndBuildFromOwnChests
         public static void RemoveNamed(Inventory inv, string name, int amount, int quality, bool world)
         {
             if (!Local(inv)) { inv.RemoveItem(name, amount, quality, world); return; }
-            int players = inv.CountItems(name, quality, world);
-            if (players >= amount)
+            int held = inv.CountItems(name, quality, world);
+            if (held >= amount)
             {
                 inv.RemoveItem(name, amount, quality, world);
-                ProcessorSpend.Record(inv, name, players - inv.CountItems(name, quality, world));
+                ProcessorSpend.Record(inv, name, held - inv.CountItems(name, quality, world));
                 return;
             }
             Debit(inv, name, amount, quality, world, null);
