@@ -57,7 +57,6 @@ namespace EasyCraftAndBuildFromOwnChests {
         static float deadline;
         internal static string Status = "Client-side sharing";
         internal static bool Available { get { return Player.m_localPlayer && ZNet.instance; } }
-        static string Key(long id) { return id.ToString(System.Globalization.CultureInfo.InvariantCulture); }
 
         internal static string ChestId(Container c) {
             var view = c ? StorageIdentity.View(c) : null;
@@ -83,11 +82,11 @@ namespace EasyCraftAndBuildFromOwnChests {
         internal static bool CanUse(Chest c) {
             var me = Player.m_localPlayer;
             if (!me || !c.Piece || me.GetPlayerID() == 0) return false;
-            return c.Piece.GetCreator()==me.GetPlayerID() || SharingPolicy.CanUse(Read(c.Container), Key(me.GetPlayerID()));
+            return c.Piece.GetCreator()==me.GetPlayerID() || SharingPolicy.CanUse(Read(c.Container), SharingRoster.Key(me.GetPlayerID()));
         }
         internal static bool CanSpend(Chest c) { return CanUse(c); }
         internal static bool IsSharedWithMe(Container c) {
-            return Player.m_localPlayer && SharingPolicy.CanUse(Read(c), Key(Player.m_localPlayer.GetPlayerID()));
+            return Player.m_localPlayer && SharingPolicy.CanUse(Read(c), SharingRoster.Key(Player.m_localPlayer.GetPlayerID()));
         }
         internal static string Summary(Container c) {
             ShareChest record = Read(c); return record==null ? null : (record.members.Length==0 ? "Crafting access: private" : "Shared with: " + Names(record));
@@ -96,15 +95,15 @@ namespace EasyCraftAndBuildFromOwnChests {
             SaveRoster(); SharingNames.Reset();
             SharingUi.Close(); SharingBatch.Clear(); pending=null; world=0; roster=new ShareDatabase(); records.Clear(); nextScan=0; rosterDirty=false;
         }
-        static string RosterPath { get { return Path.Combine(Paths.ConfigPath,"EasyCraftPlayers",Key(world)+".json"); } }
+        static string RosterPath { get { return Path.Combine(Paths.ConfigPath,"EasyCraftPlayers",SharingRoster.Key(world)+".json"); } }
         static bool Remember(long id,string name) {
             if (id==0) return false;
-            SharingNames.Observe(Key(id),name);
-            name=SharingNames.Resolve(Key(id),name);
+            SharingNames.Observe(SharingRoster.Key(id),name);
+            name=SharingNames.Resolve(SharingRoster.Key(id),name);
             var existing=roster.people.FirstOrDefault(x=>x.character==id);
             if (existing!=null) { if (existing.name==name) return false; existing.name=name; rosterDirty=true; return true; }
             if (roster.people.Count>=1024) return false;
-            roster.people.Add(new SharePerson{ key=Key(id), character=id, name=name }); rosterDirty=true; return true;
+            roster.people.Add(new SharePerson{ key=SharingRoster.Key(id), character=id, name=name }); rosterDirty=true; return true;
         }
         internal static void Tick() {
             if (!ZNet.instance || !Player.m_localPlayer) { if (world!=0) Clear(); return; }
@@ -162,7 +161,7 @@ namespace EasyCraftAndBuildFromOwnChests {
         internal static void Validate(Chest c) { if (c==null || !Plugin.Cache.Usable(c, false) || c.Piece.GetCreator()!=Player.m_localPlayer.GetPlayerID() || (c.Container.transform.position - Player.m_localPlayer.transform.position).sqrMagnitude>36f) throw new InvalidOperationException("Stand beside your own accessible, unused chest to manage sharing."); }
         internal static ShareChest Current(Chest c) {
             ShareChest record=Read(c.Container); if (record==null && !string.IsNullOrEmpty(c.View.GetZDO().GetString(DataKey,""))) throw new InvalidOperationException("Chest sharing data is invalid; it has not been overwritten.");
-            if (record==null) record=new ShareChest{ id=ChestId(c.Container), creator=c.Piece.GetCreator(), owner=Key(c.Piece.GetCreator()) };
+            if (record==null) record=new ShareChest{ id=ChestId(c.Container), creator=c.Piece.GetCreator(), owner=SharingRoster.Key(c.Piece.GetCreator()) };
             return record;
         }
         internal static void Query(string id) { try { Tick(); Chest c=Find(id); Validate(c); Reply("query",id,Current(c),null); } catch(Exception e) { Reply("query",id,null,e.Message); } }
